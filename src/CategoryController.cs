@@ -10,7 +10,6 @@ using Models.Dto.CategoriesSpecialty;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Models.Dto.CategoriesSpeciality;
 using Models.VM;
 
 namespace TallaNo.Controllers

@@ -1,7 +1,6 @@
 using Autofac.Features.Metadata;
 using Data.Services.Contract;
 using Data.Utility;
-using TallaNo.Helpers;
 using Hangfire;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -9,15 +8,11 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Localization;
 using Models;
-using Models.Business;
-using Models.Configurations;
 using Models.DB;
 using Models.DB.Roles;
 using Models.DB.Users;
 using Models.Dto;
 using Models.Dto.Roles;
-using Models.Login;
-using Models.MyAccount;
 using Models.VM;
 using RoleAccessesList = Models.Dto.RoleAccessesList;
 

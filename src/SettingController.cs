@@ -1,10 +1,8 @@
 using Data.Services.Contract;
 using Data.Utility;
-using TallaNo.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
-using Models.Configurations;
 using Models.DB.Users;
 using Models.Dto;
 using Models.VM;

@@ -1,6 +1,4 @@
 using Data.Services.Contract;
-using Data.Utility.Util;
-using TallaNo.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Models;
