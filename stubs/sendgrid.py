@@ -21,7 +21,7 @@ class Handler(BaseHTTPRequestHandler):
         os.makedirs(OUTBOX, exist_ok=True)
         name = f"{time.time():.6f}-{uuid.uuid4().hex[:8]}.json"
         with open(os.path.join(OUTBOX, name), "w") as f:
-            json.dump({"to": to, "from": mail.get("from", {}).get("email"), "subject": mail.get("subject"),
+            json.dump({"to": to, "from": mail.get("from", {}).get("email"), "subject": mail.get("subject") or mail["personalizations"][0].get("subject"),
                        "html": next((c["value"] for c in mail.get("content", []) if c["type"] == "text/html"), "")}, f)
         self.answer(202, None)
 

@@ -147,7 +147,6 @@ namespace Models.DB
         public virtual Category Category { get; set; }
         public string Phone { get; set; }
         public string ColorCode { get; set; }
-        public int Status { get; set; }
         public string CreatedById { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public virtual ICollection<EntityAddress> EntityAddresses { get; set; } = new List<EntityAddress>();
@@ -163,6 +162,7 @@ namespace Models.DB
         public decimal? Longitude { get; set; }
         public int Index { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+        public virtual ICollection<EntitySpecialty> Specialties { get; set; } = new List<EntitySpecialty>();
     }
 
     public class EntitySpecialty

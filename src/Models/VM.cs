@@ -229,7 +229,6 @@ namespace Models.VM
     public class EntityIdAddressVM
     {
         public string Id { get; set; }
-        public long? AddressId { get; set; }
     }
 
     public class CustomerReferVM

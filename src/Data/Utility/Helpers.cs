@@ -94,7 +94,7 @@ namespace TallaNo.Config
             var now = DateTime.UtcNow;
             return (type ?? "").ToLower() switch
             {
-                "custom" => (from, to),
+                "custom" => (Utc(from), Utc(to)),
                 "today" => (now.Date, now),
                 "week" => (now.Date.AddDays(-7), now),
                 "month" => (now.Date.AddMonths(-1), now),
@@ -102,5 +102,9 @@ namespace TallaNo.Config
                 _ => (null, null)
             };
         }
+
+        // The database keeps UTC; a date given without a zone is taken as UTC.
+        private static DateTime? Utc(DateTime? value) => value == null ? null
+            : value.Value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value.Value, DateTimeKind.Utc) : value.Value.ToUniversalTime();
     }
 }
