@@ -466,8 +466,8 @@ namespace TallaNo.Controllers
             user.Email = vm.Email;
             user.FirstName = vm.FirstName;
             user.LastName = vm.LastName;
-            user.ProfileImagePath = googleFilePath;
-            user.ProfileImage = googleFileUrl;
+            user.ProfileImagePath = vm.Photo != null || deleteCurrentImage ? googleFilePath : user.ProfileImagePath;
+            user.ProfileImage = vm.Photo != null || deleteCurrentImage ? googleFileUrl : user.ProfileImage;
 
             if (vm.Status == (int)Constants.UserStatus.enabled ||
                 vm.Status == (int)Constants.UserStatus.disabled)

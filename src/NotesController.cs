@@ -76,7 +76,7 @@ namespace TallaNo.Controllers
             // with a 400. Other types skip the role lookup entirely.
             if (noteType == 2)
             {
-                var user = await userManager.FindByIdAsync(AdminId);
+                var user = await userManager.FindByIdAsync(UserId);
 
                 if (user == null)
                     return Unauthorized(new ResponseModel { StatusCode = 401, Errors = ExceptionErrors.Unauthorized });

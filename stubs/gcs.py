@@ -3,7 +3,7 @@
 makes (resumable upload, delete) and serves an object's bytes at its public URL
 /{bucket}/{object} and at its signed URL (the same path with X-Goog-* parameters).
 Objects are stored under stubs/storage/. Port from GCS_PORT (default 5026)."""
-import json, mimetypes, os, re, uuid
+import gzip, json, mimetypes, os, re, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, unquote, urlparse
 
@@ -23,12 +23,16 @@ class Handler(BaseHTTPRequestHandler):
         url = urlparse(self.path)
         return url.path, {k: v[0] for k, v in parse_qs(url.query).items()}
 
+    def body(self):
+        data = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        return gzip.decompress(data) if self.headers.get("Content-Encoding") == "gzip" else data
+
     def do_POST(self):
         path, query = self.parts()
         m = re.fullmatch(r"/upload/storage/v1/b/([^/]+)/o", path)
         if not m:
             return self.answer(404, {"error": {"code": 404, "message": "not found"}})
-        body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        body = self.body()
         bucket = m.group(1)
         if query.get("uploadType") == "media":
             return self.store(bucket, query["name"], body)
@@ -44,7 +48,7 @@ class Handler(BaseHTTPRequestHandler):
         if session is None:
             return self.answer(404, {"error": {"code": 404, "message": "no upload session"}})
         bucket, name, data = session
-        data += self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        data += self.body()
         total = (self.headers.get("Content-Range") or "").rsplit("/", 1)[-1]
         if total.isdigit() and len(data) >= int(total):
             del SESSIONS[query["upload_id"]]

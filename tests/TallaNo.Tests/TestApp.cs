@@ -99,6 +99,42 @@ public class TestApp : WebApplicationFactory<Program>
         return (await Login(email), email);
     }
 
+    public async Task<(int Id, int[] Specialties)> AddCategory(string token)
+    {
+        await Send("POST", "/api/categories", new { name = "Health " + Guid.NewGuid().ToString("N")[..6], color = "#f00", specialties = new[] { new { name = "Dental" }, new { name = "Eye" } } }, token);
+        var category = (await Send("GET", "/api/categories/ddl", token: token)).Body["data"].AsArray().Last();
+        return (category["id"].GetValue<int>(), category["specialties"].AsArray().Select(s => s["id"].GetValue<int>()).ToArray());
+    }
+
+    /// <summary>Adds an entity as the admin's form does; a local service gets two addresses and a photo.</summary>
+    public Task<(HttpStatusCode Status, JsonNode Body)> AddEntity(string token, int entityType, string email, int categoryId, int[] specialties = null, string addresses = null)
+    {
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(entityType.ToString()), "entityType" }, { new StringContent(email), "email" },
+            { new StringContent(entityType == 1 ? "Sam" : "Lola"), "firstName" }, { new StringContent("Serv"), "lastName" },
+            { new StringContent(categoryId.ToString()), "categoryId" }, { new StringContent("555-0111"), "phone" }
+        };
+        if (entityType == 2)
+        {
+            form.Add(new StringContent(addresses ?? $$"""
+                [{"addressLine1":"2 Oak St","latitude":40.71,"longitude":-74.01,"index":-1,"specialtyIds":[{{string.Join(",", specialties)}}]},
+                 {"addressLine1":"3 Elm St","latitude":40.80,"longitude":-73.90,"index":0,"specialtyIds":[{{specialties[0]}}]}]
+                """), "entityAddresses");
+            form.Add(new ByteArrayContent(File.ReadAllBytes(Path.Combine(Root(), "src", "wwwroot", "CoverImages", "cover-1.png"))), "photo", "lola.png");
+        }
+        return Send("POST", "/api/entities", form, token);
+    }
+
+    /// <summary>An entity that accepted its invitation and signed in.</summary>
+    public async Task<(string Id, string Token, string Email)> AcceptedEntity(string adminToken, int entityType, (int Id, int[] Specialties) category)
+    {
+        var email = NewEmail("entity");
+        var id = (await AddEntity(adminToken, entityType, email, category.Id, category.Specialties)).Body["data"]["id"].ToString();
+        await Send("POST", "/api/auth/invitation-accept", new { token = LinkToken(await Mail(email)), password = Password });
+        return (id, await Login(email), email);
+    }
+
     /// <summary>Runs a scheduled Hangfire job now, as Hangfire's own trigger does.</summary>
     public void Trigger(string method, string argument)
     {
