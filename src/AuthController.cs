@@ -1156,7 +1156,7 @@ namespace TallaNo.Controllers
 
                 var TFtype = (TwoFactorAuthenticationTypes)type;
                 // The JWT returned here is built by GenerateJwtToken, which carries role, parent
-                // role, owner and timezone claims.
+                // role, owner, timezone and tenant claims.
                 return Ok(new ResponseModel
                 {
                     StatusCode = 200,
@@ -1360,7 +1360,8 @@ namespace TallaNo.Controllers
             new Claim("urn:User-ParentId", user.ParentId ?? string.Empty),
             new Claim("urn:OwnerId", user.AdminId ?? string.Empty),
             new Claim("urn:ParentRoleName", parentRoleName ?? string.Empty),
-            new Claim("urn:Timezone", timezone)
+            new Claim("urn:Timezone", timezone),
+            new Claim("urn:TenantId", (user.TenantId ?? Guid.Empty).ToString())
                 }),
                 Expires = DateTime.UtcNow.AddDays(expiryDays),
                 SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(key),
@@ -1586,7 +1587,8 @@ namespace TallaNo.Controllers
                 device = "Desktop";
             }
 
-            // The login time is shown in the user's stored timezone, taken from their settings.
+            // The login time is shown in the user's stored timezone, taken from their settings;
+            // a user without a settings row gets UTC.
             var settings = await settingService.Get(user.Id);
 
             var templateModel = new Dictionary<string, string> {
@@ -1600,7 +1602,7 @@ namespace TallaNo.Controllers
                     "userName", user.FirstName + " " + user.LastName
                 },
                 {
-                    "loginTime", TimeZoneConverter.ConvertToTimezone(DateTime.UtcNow, settings.Timezone).ToString("MMM dd, yyyy hh:mm tt") ?? ""
+                    "loginTime", TimeZoneConverter.ConvertToTimezone(DateTime.UtcNow, settings?.Timezone).ToString("MMM dd, yyyy hh:mm tt") ?? ""
                 },
                 {
                     "device", device ?? ""
