@@ -135,6 +135,16 @@ public class TestApp : WebApplicationFactory<Program>
         return (id, await Login(email), email);
     }
 
+    public async Task<string> AddCustomer(string token, string firstName, int gender = 0)
+    {
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(firstName), "firstName" }, { new StringContent("Cole"), "lastName" }, { new StringContent(gender.ToString()), "gender" },
+            { new StringContent(NewEmail(firstName.ToLower())), "email" }, { new StringContent("555-0177"), "phone" }
+        };
+        return (await Send("POST", "/api/customers", form, token)).Body["data"]?["id"]?.ToString();
+    }
+
     /// <summary>Runs a scheduled Hangfire job now, as Hangfire's own trigger does.</summary>
     public void Trigger(string method, string argument)
     {
