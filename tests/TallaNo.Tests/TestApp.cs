@@ -145,11 +145,17 @@ public class TestApp : WebApplicationFactory<Program>
         return (await Send("POST", "/api/customers", form, token)).Body["data"]?["id"]?.ToString();
     }
 
-    /// <summary>Runs a scheduled Hangfire job now, as Hangfire's own trigger does.</summary>
-    public void Trigger(string method, string argument)
+    /// <summary>The id of a scheduled Hangfire job of that method whose first argument is given, or null.</summary>
+    public string Scheduled(string method, object argument) =>
+        Services.GetRequiredService<JobStorage>().GetMonitoringApi().ScheduledJobs(0, 5000)
+            .FirstOrDefault(j => j.Value.Job.Method.Name == method && j.Value.Job.Args[0].ToString() == argument.ToString()).Key;
+
+    /// <summary>Runs a scheduled job now, as Hangfire's own trigger does.</summary>
+    public void Trigger(string method, object argument) => Services.GetRequiredService<IBackgroundJobClient>().Requeue(Scheduled(method, argument));
+
+    public static async Task Until(Func<Task<bool>> condition)
     {
-        var monitor = Services.GetRequiredService<JobStorage>().GetMonitoringApi();
-        var job = monitor.ScheduledJobs(0, 1000).First(j => j.Value.Job.Method.Name == method && j.Value.Job.Args[0].ToString() == argument);
-        Services.GetRequiredService<IBackgroundJobClient>().Requeue(job.Key);
+        for (var i = 0; i < 120 && !await condition(); i++) await Task.Delay(250);
+        Assert.True(await condition());
     }
 }
