@@ -293,9 +293,7 @@ namespace Data.Services
         public async Task<object> GetAll(string ownerId) =>
             await db.Roles.Where(x => x.OwnerId == ownerId).OrderBy(x => x.DisplayName).Select(x => new { x.Id, Name = x.DisplayName }).ToListAsync();
 
-        public Task<object> GetAll(string ownerId, SearchPage page, string timezone) => GetPage(ownerId, page, timezone);
-
-        private async Task<object> GetPage(string ownerId, SearchPage page, string timezone) =>
+        public async Task<object> GetAll(string ownerId, SearchPage page, string timezone) =>
             await db.Roles.Where(x => x.OwnerId == ownerId && (string.IsNullOrEmpty(page.SearchTerm) || x.DisplayName.ToLower().Contains(page.SearchTerm.ToLower())))
                 .OrderByDescending(x => x.CreatedAt)
                 .Select(x => new { x.Id, x.DisplayName, x.CreatedAt, Accesses = x.RoleAccesses.Select(a => new { a.AccessId, a.Name }).ToList() })
