@@ -121,6 +121,7 @@ namespace TallaNo.Controllers
                 return BadRequest(new ResponseModel { StatusCode = StatusCodes.Status400BadRequest, Title = "PLease select access for role" });
             }
 
+            role.Id = id;
             bool success = await roleService.UpdateRole(role, UserIdOrParentId);
 
             if (!success)

@@ -110,6 +110,7 @@ public class AccountTests(TestApp app)
 
         var color = (await app.Send("GET", "/api/profile/cover-images", token: token)).Body["data"].AsArray().First(c => c["imageType"].ToString() == "Color");
         Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/profile/update-cover", new { coverPhoto = color["id"].GetValue<int>() }, token)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/profile/update-cover", new { coverPhoto = color["id"].GetValue<int>() }, token)).Status);
         Assert.Equal(color["color"].ToString(), (await app.Send("GET", "/api/auth/me", token: token)).Body["data"]["coverColor"].ToString());
     }
 }

@@ -51,7 +51,9 @@ public class CustomerTests(TestApp app)
         {
             var field = (await app.Send("GET", $"/api/customField/all/{target}", token: token)).Body["data"][0]["id"].GetValue<long>();
             Assert.Equal(HttpStatusCode.OK, (await app.Send("POST", "/api/customField/" + path, new { customFieldsInputs = new[] { new { customFieldId = field, value = "first" } } }, token)).Status);
-            Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/customField/" + path, new { customFieldsInputs = new[] { new { customFieldId = field, value = "second" } } }, token)).Status);
+            var second = new { customFieldsInputs = new[] { new { customFieldId = field, value = "second" } } };
+            Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/customField/" + path, second, token)).Status);
+            Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/customField/" + path, second, token)).Status);
             Assert.Equal("second", (await app.Send("GET", "/api/customField/" + path, token: token)).Body["data"].AsArray().Single()["value"].ToString());
         }
     }
@@ -87,6 +89,7 @@ public class CustomerTests(TestApp app)
         Assert.Equal(2, (await app.Send("GET", $"/api/survey/{id}", token: token)).Body["data"]["questions"].AsArray().Count);
         await app.Send("DELETE", $"/api/survey/{id}", token: token);
         Assert.Null((await app.Send("GET", $"/api/survey/{id}", token: token)).Body["data"]);
+        Assert.Equal(HttpStatusCode.OK, (await app.Send("DELETE", $"/api/survey/{id}", token: token)).Status);
 
         var customer = await app.AddCustomer(token, "Surveyed");
         var entity = await app.AcceptedEntity(token, 2, await app.AddCategory(token));
@@ -95,6 +98,7 @@ public class CustomerTests(TestApp app)
         var surveyToken = Uri.EscapeDataString(EncryptionHelper.Encrypt(JsonConvert.SerializeObject(new CustomerSurveyTokenVM { CustomerId = Guid.Parse(customer), UserEntityId = entityRow, TenantId = tenantId })));
 
         var forCustomer = (await app.Send("GET", $"/api/survey/all?surveyType=1&token={surveyToken}")).Body["data"].AsArray().Single();
+        Assert.Empty((await app.Send("GET", "/api/survey/all?surveyType=1&token=abcd")).Body["data"].AsArray());
         var answers = forCustomer["questions"].AsArray().Select(q => new { questionId = q["id"].GetValue<long>(), answer = "Good", rating = 4 });
         Assert.Equal(HttpStatusCode.OK, (await app.Send("POST", "/api/survey/add/customer-survey", new { token = surveyToken, surveyId = forCustomer["id"].GetValue<long>(), answers })).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("POST", "/api/survey/add/customer-survey", new { token = "garbled", surveyId = forCustomer["id"].GetValue<long>(), answers })).Status);

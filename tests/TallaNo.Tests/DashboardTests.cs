@@ -54,6 +54,8 @@ public class DashboardTests(TestApp app)
         var pdf = await Web.GetByteArrayAsync(files["pdf"]);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf[..4]));
         Assert.Contains("/Type /Page", System.Text.Encoding.Latin1.GetString(pdf));
+        var pdfAgain = (await app.Send("POST", "/api/dashboard/GenerateReport", request with { format = "pdf" }, token)).Body["data"][0]["url"].ToString();
+        Assert.NotEqual(files["pdf"].Split('?')[0], pdfAgain.Split('?')[0]);
         Assert.Contains("Customers, Outbound", (await TestApp.Mail(email, report["fileName"].ToString()))["html"].ToString());
         Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("POST", "/api/dashboard/GenerateReport", request with { format = "xml" }, token)).Status);
 

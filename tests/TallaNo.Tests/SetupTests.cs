@@ -21,6 +21,7 @@ public class SetupTests(TestApp app)
         Assert.Equal(2, (await app.Send("GET", "/api/roles/ddl", token: token)).Body["data"].AsArray().Count);
 
         var id = manager["id"].ToString();
+        Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/roles/" + id, new { name = "Front Desk", roleAccess = new[] { 3 } }, token)).Status);
         Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/roles/" + id, new { id, name = "Head", roleAccess = new[] { 4 } }, token)).Status);
         var head = (await app.Send("GET", "/api/roles?searchTerm=head", token: token)).Body["data"]["data"][0];
         Assert.Equal(4, head["roleAccesses"][0]["accessId"].GetValue<int>());

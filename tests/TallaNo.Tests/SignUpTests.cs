@@ -59,9 +59,12 @@ public class SignUpTests(TestApp app)
     [Fact]
     public async Task Logout_revokes_the_token()
     {
-        var (token, _) = await app.SignedInAdmin();
+        var (token, email) = await app.SignedInAdmin();
         Assert.Equal(HttpStatusCode.OK, (await app.Send("POST", "/api/auth/logout", token: token)).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.Send("GET", "/api/settings", token: token)).Status);
+        var again = await app.Login(email);
+        await app.Send("POST", "/api/auth/logout", token: again);
+        Assert.Equal(HttpStatusCode.OK, (await app.Send("GET", "/api/auth/me", token: await app.Login(email))).Status);
     }
 
     [Fact]

@@ -59,7 +59,8 @@ namespace Data.Services
                     new Claim("urn:OwnerId", token.OwnerId),
                     new Claim("urn:ParentRoleName", token.ParentRoleName),
                     new Claim("urn:Timezone", token.Timezone),
-                    new Claim("urn:TenantId", token.TenantId.ToString())
+                    new Claim("urn:TenantId", token.TenantId.ToString()),
+                    new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString())
                 }),
                 Expires = DateTime.UtcNow.AddDays(token.ExpiryDays),
                 Issuer = token.Issuer,
@@ -273,7 +274,8 @@ namespace Data.Services
             var user = await db.Users.FindAsync(userId);
             if (user == null || await db.CoverImages.FindAsync(vm.CoverPhoto) == null) return false;
             user.CoverImageId = vm.CoverPhoto;
-            return await db.SaveChangesAsync() > 0;
+            await db.SaveChangesAsync();
+            return true;
         }
     }
 

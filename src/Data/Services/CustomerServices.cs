@@ -168,7 +168,7 @@ namespace Data.Services
             else if (tenantIdOrToken is string token && token.Length > 0)
             {
                 try { tenantId = ReadToken(token).TenantId; }
-                catch (Exception ex) when (ex is FormatException or System.Security.Cryptography.CryptographicException or JsonException) { }
+                catch (Exception ex) when (ex is FormatException or ArgumentOutOfRangeException or System.Security.Cryptography.CryptographicException or JsonException) { }
             }
             var surveys = await db.Surveys.Where(x => x.TenantId == tenantId && (surveyType == 0 || x.SurveyType == surveyType)).OrderBy(x => x.Id).ToListAsync();
             return surveys.Select(x => ToDto(x, timezone)).ToList();
@@ -185,7 +185,9 @@ namespace Data.Services
 
         public async Task Delete(long id, Guid tenantId)
         {
-            db.Surveys.Remove(await Owned(id, tenantId));
+            var survey = await db.Surveys.FirstOrDefaultAsync(x => x.Id == id && x.TenantId == tenantId);
+            if (survey == null) return;
+            db.Surveys.Remove(survey);
             await db.SaveChangesAsync();
         }
 

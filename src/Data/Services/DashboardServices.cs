@@ -170,7 +170,7 @@ namespace Data.Services
             graphics?.Dispose();
             using var output = new MemoryStream();
             document.Save(output);
-            return ReportFigures.Upload(storage, output.ToArray(), $"reports/{folder}{userId}/{fileName}", "application/pdf");
+            return ReportFigures.Upload(storage, output.ToArray(), $"reports/{folder}{userId}/{Guid.NewGuid():N}/{fileName}", "application/pdf");
         }
     }
 

@@ -447,7 +447,8 @@ namespace Data.Services
                 if (value == null) db.CustomFieldValues.Add(new CustomFieldValue { CustomFieldId = input.CustomFieldId, CustomerId = customerId, EntityUserId = entityUserId, Value = input.Value });
                 else value.Value = input.Value;
             }
-            return await db.SaveChangesAsync() > 0;
+            await db.SaveChangesAsync();
+            return true;
         }
 
         public Task<bool> AddCustomFieldInputsForCustomer(IEnumerable<CustomFieldInputVM> inputs, Guid customerId) => SaveValues(inputs, customerId, null);
