@@ -121,7 +121,7 @@ namespace TallaNo.Controllers
                 return BadRequest("Invalid address format.");
             }
             // The tenant is created before the user; if CreateAsync then fails, the tenant row
-            // remains without an admin.
+            // is removed again.
             var newTenantId =
             await tenantService.Add(new Tenant
             {
@@ -159,6 +159,7 @@ namespace TallaNo.Controllers
                 });
             }
 
+            await tenantService.Delete(newTenantId);
             return BadRequest(new ResponseModel
             {
                 StatusCode = 400,
@@ -232,6 +233,18 @@ namespace TallaNo.Controllers
                 });
             }
 
+            // A locked-out account is refused before its password is checked, and each wrong
+            // password counts toward lockout, as the two-factor codes do.
+            if (await userManager.IsLockedOutAsync(user))
+            {
+                return BadRequest(new ResponseModel
+                {
+                    StatusCode = 400,
+                    Title = "Too many failed attempts. Please try again later",
+                    Errors = "Too many failed attempts. Please try again later"
+                });
+            }
+
             var isCorrect = await userManager.CheckPasswordAsync(user, vm.Password);
 
             if (isCorrect)
@@ -265,7 +278,8 @@ namespace TallaNo.Controllers
                 }
 
                 // When two-factor is off, the token comes from GetJwt in the base controller, not
-                // from GenerateJwtToken below.
+                // from GenerateJwtToken below; the sign-in clears earlier failed attempts.
+                await userManager.ResetAccessFailedCountAsync(user);
                 return Ok(new ResponseModel
                 {
                     StatusCode = 200,
@@ -277,6 +291,7 @@ namespace TallaNo.Controllers
                     }
                 });
             }
+            await userManager.AccessFailedAsync(user);
             return BadRequest(new ResponseModel
             {
                 StatusCode = 400,
@@ -387,7 +402,7 @@ namespace TallaNo.Controllers
             var userResult = mapper.Map<Me>(user);
             var roles = await userManager.GetRolesAsync(user);
             string userType = string.Empty;
-            string roleName = RolesConstant.AdminRole;
+            string roleName = string.Empty;
             if (roles != null && roles.Any())
             {
                 userType = roles.FirstOrDefault();
@@ -432,9 +447,9 @@ namespace TallaNo.Controllers
                                         // Entity employees read details through their parent, the
                                         // entity they belong to.
                                         var entityDetail = await entityService.GetEntityBasicDetailsById(user.ParentId, user.AdminId);
-                                        userResult.EntityType = entityDetail.EntityType;
+                                        userResult.EntityType = entityDetail?.EntityType;
                                         userResult.UserType = new EnumStatusModel(UserTypes.EntityEmployee);
-                                        if (entityDetail.EntityType == 1)
+                                        if (entityDetail?.EntityType == 1)
                                         {
                                             userResult.LinkedEntityName = new string[] { await entityService.GetLinkedEntityNameForSP(user.ParentId) };
                                         }
@@ -594,6 +609,9 @@ namespace TallaNo.Controllers
                             : user?.Email?.Split("@")[0];
                 userResult.Photo = $"https://ui-avatars.com/api/?name={text}&size=330";
             }
+            // An entity's owner photo is its own photo, known only from here on.
+            if (userType.Equals(RolesConstant.EntityRole) || roleName.Equals(RolesConstant.EntityRole))
+                userLocation.OwnerPhoto = userResult.Photo;
             var twoFactorAuth = user.UserTwoFactorAuth;
             if (twoFactorAuth != null)
             {
@@ -1327,8 +1345,8 @@ namespace TallaNo.Controllers
             var roleName = roles.Any() ? roles.FirstOrDefault() : "";
             string parentRoleName = string.Empty;
 
-            // Users with no settings row get a "UTC" timezone claim.
-            string timezone = user.Settings != null ? user.Settings.Timezone : "UTC";
+            // Users with no settings row, or no timezone in it, get a "UTC" timezone claim.
+            string timezone = user.Settings?.Timezone ?? "UTC";
 
             // A sub-user's parent role is added as its own claim so callers can tell employees of
             // admins from employees of entities.
@@ -1562,6 +1580,8 @@ namespace TallaNo.Controllers
 
             // The parser supplies the browser and OS families, while the device label is decided
             // by the substring tests below.
+            // A client that sends no User-Agent is described from an empty one.
+            userAgent ??= string.Empty;
             var uaParser = Parser.GetDefault();
             ClientInfo clientInfo = uaParser.Parse(userAgent);
 

@@ -117,11 +117,13 @@ namespace TallaNo.Controllers
 
         /// <summary>
         /// Builds a fresh access token from stored user, role and setting data, so claim changes
-        /// take effect only after the caller re-issues it.
+        /// take effect only after the caller re-issues it. A user that no longer exists gets null.
         /// </summary>
         protected async Task<string> GetJwt(string userId)
         {
             var user = await userManager.FindByIdAsync(userId);
+            if (user == null)
+                return null;
 
             var userSetting = await settingService.Get(userId);
 

@@ -277,6 +277,16 @@ namespace TallaNo.Controllers
                     }
                     await notificationService.Add(new Notification { Message = $"Category {vm.Name} is successfully updated", NotifyById = UserId });
                 }
+                else
+                {
+                    // A category that is not the tenant's is not updated, and nothing else changes.
+                    return BadRequest(new ResponseModel()
+                    {
+                        StatusCode = StatusCodes.Status400BadRequest,
+                        Title = ExceptionErrors.CategoryNotFound,
+                        Errors = ExceptionErrors.CategoryNotFound
+                    });
+                }
                 return Ok(new ResponseModel()
                 {
                     StatusCode = StatusCodes.Status200OK,

@@ -151,10 +151,10 @@ namespace TallaNo.Controllers
                 List<DashboardReport> Generatedreports = new List<DashboardReport>();
                 List<object> data = new List<object>();
 
-                // Dates are formatted as "MM/dd/yyyy", so the name itself contains slashes (for
-                // example "Referral_Report_01/31/2024_02/29/2024"). The same string is used as the
+                // Dates are formatted as "MM-dd-yyyy", so the name holds no path separator (for
+                // example "Referral_Report_01-31-2024_02-29-2024"). The same string is used as the
                 // CSV and PDF file names, the stored report name and the e-mail subject.
-                string baseFileName = $"Referral_Report_" + req.from.ToString("MM/dd/yyyy") + "_" + req.to.ToString("MM/dd/yyyy");
+                string baseFileName = $"Referral_Report_" + req.from.ToString("MM-dd-yyyy") + "_" + req.to.ToString("MM-dd-yyyy");
                 var csvUrl = "";
                 var pdfUrl = "";
                 var count = 0;
@@ -205,14 +205,14 @@ namespace TallaNo.Controllers
 
                     try
                     {
-                        // Upload failures are swallowed here. csvUrl then stays "", yet the entry
-                        // is still added to data and counted, so the response can list a file with
-                        // an empty url.
+                        // A generation or upload failure is answered as an error, so no file is
+                        // listed with an empty url.
                         csvUrl = await _csvReportGenerator.GenerateAndUploadCsvReport(Generatedreports, "", req.reportTypes, $"{baseFileName}.csv", true);
                         
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        return BadRequest($"Error: {ex.Message}");
                     }
 
 
@@ -257,13 +257,13 @@ namespace TallaNo.Controllers
 
                     try
                     {
-                        // Same rule as the CSV upload: a failure leaves pdfUrl as "" and the PDF
-                        // entry is still returned and counted.
+                        // Same rule as the CSV upload: a failure is answered as an error.
                         pdfUrl = await _pdfReportGenerator.GenerateAndUploadPdfReport(Generatedreports, "", req.reportTypes, $"{baseFileName}.pdf", UserId);
                      
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        return BadRequest($"Error: {ex.Message}");
                     }
 
                     data.Add(new
@@ -277,8 +277,7 @@ namespace TallaNo.Controllers
                 }
                 bool result = false;
                 string generateAt;
-                // Failures in saving the record or sending the e-mail are swallowed, so the
-                // reports are still returned and EmailSent stays false.
+                // A failure in saving the record or sending the e-mail is answered as an error.
                 try
                 {
                     string GeneratedreportName = baseFileName;
@@ -291,8 +290,9 @@ namespace TallaNo.Controllers
                     var reportTypesString = req.reportTypes.Select(r => r.ToString()).ToList();
                     result = await _dashboardReportService.SendReportGenerationEmail(Guid.TryParse(UserId, out Guid uiden) ? uiden : Guid.Empty, baseFileName, reportTypesString, generateAt);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    return BadRequest($"Error: {ex.Message}");
                 }
                 // Return the appropriate response
                 return count > 0

@@ -109,7 +109,8 @@ namespace TallaNo.Controllers
         public IActionResult GetAllForDDL([FromRoute] bool isEntity, [FromQuery] Guid? id = null)
         {
             var baseUserId = UserId;
-            if (id != null)
+            // Another id is taken only when it is the caller's own owner or parent account.
+            if (id != null && (id.ToString() == AdminId || id.ToString() == UserIdOrParentId))
             {
                 baseUserId = id.ToString();
             }
@@ -181,7 +182,15 @@ namespace TallaNo.Controllers
                     return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.InvalidInputData, Data = "Entity Address is mandatory!" });
                 }
 
-                var addressList = JsonConvert.DeserializeObject<UserAddressVM[]>(entityAddresses);
+                // Malformed JSON leaves the list empty, which is refused below.
+                UserAddressVM[] addressList = null;
+                try
+                {
+                    addressList = JsonConvert.DeserializeObject<UserAddressVM[]>(entityAddresses);
+                }
+                catch (Newtonsoft.Json.JsonException)
+                {
+                }
 
                 // check if not null and empty
                 if (addressList != null && addressList.Any())
@@ -224,7 +233,7 @@ namespace TallaNo.Controllers
             {
                 var fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
                 var imageExtensions = Constants.AllowedFileExtensions.ImageExtensions;
-                if (!imageExtensions.Any(x => x.Contains(fileExtension)))
+                if (!imageExtensions.Any(x => x.Equals(fileExtension)))
                 {
                     return BadRequest(new ResponseModel { StatusCode = 400, Title = "Only image file extension is allowed " + String.Join(",", imageExtensions) });
                 }
@@ -249,7 +258,7 @@ namespace TallaNo.Controllers
 
             if (vm.Photo != null)
             {
-                googleFilePath = "user_profile/" + vm.Photo.FileName;
+                googleFilePath = "user_profile/" + Guid.NewGuid().ToString("N") + Path.GetExtension(vm.Photo.FileName).ToLower();
 
                 dynamic uploadResponse = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, googleFilePath);
                 if (uploadResponse.Status == 200)
@@ -389,6 +398,10 @@ namespace TallaNo.Controllers
                             }
                         );
                 }
+
+                // A user left without the entity role is removed, so the e-mail can be added again.
+                await userManager.DeleteAsync(newEntityUserChecking);
+                res = roleRes;
             }
             return BadRequest
                 (
@@ -441,27 +454,26 @@ namespace TallaNo.Controllers
             string googleFilePath = null;
             string googleFileUrl = null;
 
-            // delete existing image
-            if (deleteCurrentImage && !string.IsNullOrEmpty(user.ProfileImagePath))
-            {
-                await googleCloudStorageService.DeleteFileAsync(user.ProfileImagePath);
-            }
-
             if (vm.Photo != null)
             {
                 var fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
                 var imageExtensions = Constants.AllowedFileExtensions.ImageExtensions;
-                if (!imageExtensions.Any(x => x.Contains(fileExtension)))
+                if (!imageExtensions.Any(x => x.Equals(fileExtension)))
                 {
                     return BadRequest(new ResponseModel { StatusCode = 400, Title = "Only image file extension is allowed " + String.Join(",", imageExtensions) });
                 }
 
-                googleFilePath = "user_profile/" + vm.Photo.FileName;
+                googleFilePath = "user_profile/" + Guid.NewGuid().ToString("N") + Path.GetExtension(vm.Photo.FileName).ToLower();
 
                 dynamic uploadResponse = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, googleFilePath);
                 googleFileUrl = uploadResponse.Url;
             }
 
+            // delete existing image, once the new photo has passed its check
+            if (deleteCurrentImage && !string.IsNullOrEmpty(user.ProfileImagePath))
+            {
+                await googleCloudStorageService.DeleteFileAsync(user.ProfileImagePath);
+            }
 
             user.Email = vm.Email;
             user.FirstName = vm.FirstName;
@@ -475,8 +487,16 @@ namespace TallaNo.Controllers
                 user.Status = vm.Status;
             }
 
-            await userManager.UpdateAsync(user);
+            var userResult = await userManager.UpdateAsync(user);
+            if (!userResult.Succeeded)
+            {
+                return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UpdatingDataHasBeenFailed, Errors = CustomValidationModelBinding.IdentityValidationModelBinding(userResult) });
+            }
             var (b, _) =  await entityService.Update(vm, entityAddresses, AdminId, user.Id);
+            if (!b)
+            {
+                return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UpdatingDataHasBeenFailed });
+            }
 
             var entityType = (vm.EntityType == 1) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
 
@@ -501,7 +521,7 @@ namespace TallaNo.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(new ResponseModel { StatusCode = 200, Title = ex.Message });
+                return BadRequest(new ResponseModel { StatusCode = 400, Title = ex.Message });
             }
         }
 
@@ -516,7 +536,7 @@ namespace TallaNo.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(new ResponseModel { StatusCode = 200, Title = ex.Message });
+                return BadRequest(new ResponseModel { StatusCode = 400, Title = ex.Message });
             }
         }
 
@@ -584,6 +604,7 @@ namespace TallaNo.Controllers
                 catch (Exception ex)
                 {
                     logger.LogInformation(ex.InnerException?.Message ?? ex.Message);
+                    return BadRequest(new ResponseModel { StatusCode = 400, Title = ex.InnerException?.Message ?? ex.Message });
                 }
 
                 return Ok(new ResponseModel { StatusCode = 200, Title = $"Your invitation email has been successfully resent" });
@@ -630,7 +651,7 @@ namespace TallaNo.Controllers
                 var serializedTokenEncryptedObject = EncryptionHelper.Encrypt(JsonConvert.SerializeObject(tokenViewModel));
 
                 var appUrl = configuration["AppBaseUrl"] + "/auth/invitation-accepted";
-                var href = $"{appUrl}?firstName={user?.FirstName}&lastName={user?.LastName}&email={user?.Email}&referredBy={adminName}&token={Uri.EscapeDataString(serializedTokenEncryptedObject)}";
+                var href = $"{appUrl}?firstName={Uri.EscapeDataString(user?.FirstName ?? "")}&lastName={Uri.EscapeDataString(user?.LastName ?? "")}&email={Uri.EscapeDataString(user?.Email ?? "")}&referredBy={Uri.EscapeDataString(adminName ?? "")}&token={Uri.EscapeDataString(serializedTokenEncryptedObject)}";
 
                 var entityType = (userEntity.EntityType == 1) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
 
@@ -658,11 +679,13 @@ namespace TallaNo.Controllers
                 catch (Exception ex)
                 {
                     logger.LogInformation(ex.InnerException?.Message ?? ex.Message);
+                    throw;
                 }
             } 
             catch (Exception ex)
             {
                 logger.LogInformation(ex.InnerException?.Message ?? ex.Message);
+                throw;
             }
         }
 

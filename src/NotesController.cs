@@ -64,7 +64,7 @@ namespace TallaNo.Controllers
         [Route("entity/{entityId}/{noteType}")]
         public async Task<IActionResult> Get([FromRoute] string entityId, [FromRoute] int noteType, int pageNo = 1, int pageSize = 5)
         {
-            if (Guid.Empty.Equals(entityId))
+            if (Guid.Empty.ToString().Equals(entityId))
                 return BadRequest(new ResponseModel { StatusCode = 400, Errors = ExceptionErrors.CustomerIsRequired, Title = ExceptionErrors.CustomerIsRequired });
 
             // The existence check runs before the role check, so an unknown entity gives

@@ -220,10 +220,10 @@ namespace TallaNo.Controllers
             if (vm.Photo != null)
             {
                 // The extension is lowercased, including its dot, for example ".PNG" becomes
-                // ".png". An allowed entry passes if it contains that text.
+                // ".png". It must equal one of the allowed entries.
                 string fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
 
-                if (!AllowedFileExtensions.ImageExtensions.Any(x => x.Contains(fileExtension)))
+                if (!AllowedFileExtensions.ImageExtensions.Any(x => x.Equals(fileExtension)))
                     return BadRequest(new ResponseModel { StatusCode = 400, Errors = $"Only image file extension is allowed {String.Join(",", AllowedFileExtensions.ImageExtensions)}" });
             }
 
@@ -238,13 +238,6 @@ namespace TallaNo.Controllers
                     return BadRequest(new ResponseModel { StatusCode = 400, Errors = ExceptionErrors.UserNotFound });
                 }
 
-                // The old image is deleted before the new one is uploaded. If the upload then
-                // fails, the old file is already gone.
-                if (!string.IsNullOrEmpty(user.ProfileImage))
-                {
-                    await googleCloudStorageService.DeleteFileAsync(user.ProfileImage, false);
-                }
-
                 string googleFileUrl = string.Empty;
 
                 // The object name is a 32-hex-digit GUID plus the lowercased extension, for
@@ -253,11 +246,17 @@ namespace TallaNo.Controllers
 
                 dynamic data = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, googleFilePath);
 
-                // On a non-200 upload status the URL stays empty, but the new path is still stored
-                // on the user.
-                if (data.Status == 200)
+                // On a non-200 upload status the user and the old image are left as they were.
+                if (data.Status != 200)
                 {
-                    googleFileUrl = data.Url;
+                    return BadRequest(new ResponseModel { StatusCode = 400, Errors = ExceptionErrors.ProfileUpdateFailed });
+                }
+                googleFileUrl = data.Url;
+
+                // The old image is deleted only once the new one is stored.
+                if (!string.IsNullOrEmpty(user.ProfileImage))
+                {
+                    await googleCloudStorageService.DeleteFileAsync(user.ProfileImage, false);
                 }
 
                 user.ProfileImage = googleFileUrl;
@@ -267,11 +266,10 @@ namespace TallaNo.Controllers
             }
             catch (Exception ex)
             {
-                BadRequest(new ResponseModel { StatusCode = 400, Errors = ex.Message });
+                return BadRequest(new ResponseModel { StatusCode = 400, Errors = ex.Message });
             }
 
-            // A new IdentityResult has Succeeded false. Any exception in the block therefore ends
-            // here as ProfileUpdateFailed.
+            // A user update that Identity refuses ends here as ProfileUpdateFailed.
             if (!result.Succeeded)
                 return BadRequest(new ResponseModel { StatusCode = 400, Errors = ExceptionErrors.ProfileUpdateFailed });
 
@@ -294,8 +292,8 @@ namespace TallaNo.Controllers
                 return BadRequest(new ResponseModel { StatusCode = 400, Errors = ExceptionErrors.PhotoIsRequired });
             }
 
-            // res stays false if the service throws, so an exception leads to the
-            // ProfileUpdateFailed response below.
+            // An exception from the service is answered with its message; a false result leads
+            // to the ProfileUpdateFailed response below.
             bool res = false;
 
             try
@@ -304,7 +302,7 @@ namespace TallaNo.Controllers
             }
             catch (Exception ex)
             {
-                BadRequest(new ResponseModel { StatusCode = 400, Errors = ex.Message });
+                return BadRequest(new ResponseModel { StatusCode = 400, Errors = ex.Message });
             }
 
             if (!res)

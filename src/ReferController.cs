@@ -426,8 +426,9 @@ namespace TallaNo.Controllers
                 Status = newStatus
             };
             // Both trail entries, the stored notification and the live push to the referrer all
-            // happen in this job, after the response is sent.
-            backgroundJobClient.Enqueue(() => SendNotificationAfterStatusChange(newTrail, referralBound.CustomerId, referralBound.ReferById, vm, UserId, UserName));
+            // happen in this job, after the response is sent, and only for a saved change.
+            if (result)
+                backgroundJobClient.Enqueue(() => SendNotificationAfterStatusChange(newTrail, referralBound.CustomerId, referralBound.ReferById, vm, UserId, UserName));
             return (result) ? Ok(new ResponseModel { StatusCode = 200, Title = $"Refer has been {(BoundStatus)vm.Status} successfully" }) : BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.SomethingGoesWrong });
         }
 
@@ -605,9 +606,12 @@ namespace TallaNo.Controllers
                 // The first email goes to the customer and lists every provider in the group.
                 await emailService.Send(new EmailTemplateData("ENTITY_REFERRING_REQUEST_SUBJECT", detail.Customer?.Email ?? string.Empty, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "referring-request.html", parameters), lang);
 
-                Dictionary<string, string> parameters1 = new Dictionary<string, string>
+                // Then every provider in the group gets its own request email.
+                foreach (var referralUser in detail.ReferralUsers)
+                {
+                    Dictionary<string, string> parameters1 = new Dictionary<string, string>
                     {
-                        { "userNameTo", WebUtility.HtmlEncode($"{detail?.ReferralUsers?.FirstOrDefault()?.Entity?.FirstName} {detail?.ReferralUsers?.FirstOrDefault()?.Entity?.LastName}") },
+                        { "userNameTo", WebUtility.HtmlEncode($"{referralUser?.Entity?.FirstName} {referralUser?.Entity?.LastName}") },
                         { "userNameFrom", WebUtility.HtmlEncode(username ?? string.Empty) },
                         { "customerName", WebUtility.HtmlEncode($"{detail?.Customer?.FirstName ?? string.Empty} {detail?.Customer?.LastName ?? string.Empty}") },
                         { "phone", WebUtility.HtmlEncode(detail?.Customer?.Phone ?? string.Empty) },
@@ -617,7 +621,8 @@ namespace TallaNo.Controllers
                         { "interest", string.Empty },
                         { "href", $"{configuration["AppBaseUrl"]}/public/network?groupId={groupId}" }
                     };
-                await emailService.Send(new EmailTemplateData("New_Referral_Request_Subject", detail?.ReferralUsers?.FirstOrDefault()?.Entity?.Email ?? string.Empty, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "referring-request-to-entity.html", parameters1), lang);
+                    await emailService.Send(new EmailTemplateData("New_Referral_Request_Subject", referralUser?.Entity?.Email ?? string.Empty, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "referring-request-to-entity.html", parameters1), lang);
+                }
             }
         }
 

@@ -40,7 +40,7 @@ namespace TallaNo.Controllers
         [HttpGet("customer-survey/{id:long}")]
         public async Task<ActionResult> GetCustomerSurvey(long Id)
         {
-            var data = await surveyService.GetCustomerSurvey(Id, Timezone);
+            var data = await surveyService.GetCustomerSurvey(Id, TenantId, Timezone);
             
             return Ok(new ResponseModel
             {

@@ -104,6 +104,7 @@ public class AccountTests(TestApp app)
         Assert.Equal(HttpStatusCode.OK, await Upload("second.png"));
         Assert.Equal(HttpStatusCode.NotFound, (await Web.GetAsync(first)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, await Upload("notes.txt"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Upload("noext"));
         var signed = (await app.Send("GET", "/api/auth/me", token: token)).Body["data"]["admin"]["adminPhoto"].ToString();
         Assert.Contains("X-Goog-Signature=", signed);
         Assert.Equal(HttpStatusCode.OK, (await Web.GetAsync(signed)).StatusCode);

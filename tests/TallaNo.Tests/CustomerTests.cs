@@ -106,6 +106,8 @@ public class CustomerTests(TestApp app)
         var listed = (await app.Send("GET", "/api/survey/customer-surveys?searchTerm=surveyed", token: token)).Body["data"]["data"].AsArray().Single();
         Assert.Equal(4.0, listed["averageRating"].GetValue<double>());
         Assert.Equal(3, (await app.Send("GET", $"/api/survey/customer-survey/{listed["id"]}", token: token)).Body["data"]["answers"].AsArray().Count);
+        var (other, _) = await app.SignedInAdmin();
+        Assert.Null((await app.Send("GET", $"/api/survey/customer-survey/{listed["id"]}", token: other)).Body["data"]);
         Assert.Equal(1, (await app.Send("GET", "/api/survey/customer-survey/kpis", token: token)).Body["data"]["totalResponses"].GetValue<int>());
         Assert.Single((await app.Send("GET", $"/api/customers/surveys?customerId={customer}&surveyType=1", token: token)).Body["data"]["data"].AsArray());
     }

@@ -58,6 +58,7 @@ public class DashboardTests(TestApp app)
         Assert.NotEqual(files["pdf"].Split('?')[0], pdfAgain.Split('?')[0]);
         Assert.Contains("Customers, Outbound", (await TestApp.Mail(email, report["fileName"].ToString()))["html"].ToString());
         Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("POST", "/api/dashboard/GenerateReport", request with { format = "xml" }, token)).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("POST", "/api/dashboard/GenerateReport", request with { reportTypes = (int[])null }, token)).Status);
 
         var listed = (await app.Send("GET", "/api/dashboard/GetReports?searchTerm=Referral_Report", token: token)).Body["data"]["data"].AsArray()
             .Single(r => r["files"].AsArray().Count == 2);

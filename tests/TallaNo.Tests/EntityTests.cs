@@ -28,6 +28,10 @@ public class EntityTests(TestApp app)
         Assert.Equal(2, app.Db(db => db.EntityAddresses.Count(a => a.UserEntityId == db.UserEntities.Single(e => e.Entity.Email == ls).Id)));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await app.AddEntity(token, 2, TestApp.NewEmail("ls"), category.Id, addresses: "[]")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.AddEntity(token, 2, TestApp.NewEmail("ls"), category.Id, category.Specialties, photo: "lola")).Status);
+        var sameName = TestApp.NewEmail("ls");
+        await app.AddEntity(token, 2, sameName, category.Id, category.Specialties);
+        Assert.NotEqual(app.Db(db => db.Users.Single(u => u.Email == ls).ProfileImage), app.Db(db => db.Users.Single(u => u.Email == sameName).ProfileImage));
         Assert.Equal(HttpStatusCode.BadRequest, (await app.AddEntity(token, 1, TestApp.NewEmail("sp"), 999999)).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await app.AddEntity(token, 1, sp, category.Id)).Status);
     }
@@ -82,6 +86,8 @@ public class EntityTests(TestApp app)
         Assert.Equal(ls.Id, (await app.Send("GET", "/api/entities/ddl/true", token: token)).Body["data"][0]["id"].ToString());
         Assert.Equal("Sam Serv", (await app.Send("GET", "/api/entities/ddl/false", token: token)).Body["data"][0]["name"].ToString());
         Assert.Empty((await app.Send("GET", "/api/entities/ddl/assigned/sp", token: ls.Token)).Body["data"].AsArray());
+        var (other, _) = await app.SignedInAdmin();
+        Assert.Empty((await app.Send("GET", $"/api/entities/ddl/true?id={TestApp.Claims(token)["nameid"]}", token: other)).Body["data"].AsArray());
 
         var kpis = (await app.Send("GET", "/api/entities/kpis/1", token: token)).Body["data"];
         Assert.Equal((1, 1), (kpis["total"].GetValue<int>(), kpis["invited"].GetValue<int>()));
@@ -92,7 +98,7 @@ public class EntityTests(TestApp app)
     [Fact]
     public async Task Update_keeps_the_photo_and_status_changes_and_delete_apply()
     {
-        var (token, _) = await app.SignedInAdmin();
+        var (token, adminEmail) = await app.SignedInAdmin();
         var category = await app.AddCategory(token);
         var ls = await app.AcceptedEntity(token, 2, category);
         var photo = app.Db(db => db.Users.Single(u => u.Id == ls.Id).ProfileImage);
@@ -104,6 +110,12 @@ public class EntityTests(TestApp app)
         };
         Assert.Equal(HttpStatusCode.OK, (await app.Send("PUT", "/api/entities/" + ls.Id, form, token)).Status);
         Assert.Equal(("Lena", photo), app.Db(db => db.Users.Where(u => u.Id == ls.Id).Select(u => Tuple.Create(u.FirstName, u.ProfileImage)).Single()).ToValueTuple());
+        var taken = new MultipartFormDataContent
+        {
+            { new StringContent("2"), "entityType" }, { new StringContent(adminEmail), "email" }, { new StringContent("Lena"), "firstName" },
+            { new StringContent(category.Id.ToString()), "categoryId" }, { new StringContent(photo), "profileImage" }
+        };
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("PUT", "/api/entities/" + ls.Id, taken, token)).Status);
 
         Assert.Equal(HttpStatusCode.OK, (await app.Send("PATCH", $"/api/entities/{ls.Id}/{(int)UserStatus.disabled}", token: token)).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("POST", "/api/auth/login", new { email = ls.Email, password = TestApp.Password })).Status);

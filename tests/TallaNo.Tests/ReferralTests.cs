@@ -39,6 +39,7 @@ public class ReferralTests(TestApp app)
 
         Assert.Equal("You have been referred", (await TestApp.Mail(net.CustomerEmail))["subject"].ToString());
         Assert.Contains("Cara Cole", (await TestApp.Mail(net.First.Email, "New referral request"))["html"].ToString());
+        Assert.Contains("Cara Cole", (await TestApp.Mail(net.Second.Email, "New referral request"))["html"].ToString());
         await TestApp.Until(async () => (await app.Send("GET", "/api/notifications", token: net.Second.Token)).Body["data"]["data"].AsArray()
             .Any(n => n["message"].ToString() == "Ann Lee referred you customer Cara Cole"));
         Assert.NotNull(app.Scheduled("SendFirstReferralRequestExceed24Hours", groupId));

@@ -55,6 +55,7 @@ public class SetupTests(TestApp app)
         var updated = (await app.Send("GET", $"/api/categories/{id}", token: token)).Body["data"];
         Assert.Equal("Care", updated["name"].ToString());
         Assert.Equal(new[] { "Dental", "Skin" }, updated["specialties"].AsArray().Select(s => s["name"].ToString()));
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.Send("PUT", "/api/categories/999999", update with { name = "Other" }, token)).Status);
 
         Assert.Equal(HttpStatusCode.OK, (await app.Send("DELETE", $"/api/categories/{id}/specialties/{kept["id"]}", token: token)).Status);
         Assert.Equal(HttpStatusCode.OK, (await app.Send("DELETE", $"/api/categories/{id}", token: token)).Status);

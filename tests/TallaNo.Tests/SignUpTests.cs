@@ -54,6 +54,11 @@ public class SignUpTests(TestApp app)
         var claims = TestApp.Claims(await app.Login(email));
         Assert.Equal(app.Db(db => db.Users.Single(u => u.Email == email).TenantId.ToString()), claims["urn:TenantId"].ToString());
         Assert.Equal(RolesConstant.AdminRole, claims["role"].ToString());
+
+        for (var i = 0; i < 5; i++)
+            await app.Send("POST", "/api/auth/login", new { email, password = "Wrong#123" });
+        var locked = await app.Send("POST", "/api/auth/login", new { email, password = TestApp.Password });
+        Assert.Equal("Too many failed attempts. Please try again later", locked.Body["title"].ToString());
     }
 
     [Fact]

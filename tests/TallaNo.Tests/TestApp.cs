@@ -107,7 +107,7 @@ public class TestApp : WebApplicationFactory<Program>
     }
 
     /// <summary>Adds an entity as the admin's form does; a local service gets two addresses and a photo.</summary>
-    public Task<(HttpStatusCode Status, JsonNode Body)> AddEntity(string token, int entityType, string email, int categoryId, int[] specialties = null, string addresses = null)
+    public Task<(HttpStatusCode Status, JsonNode Body)> AddEntity(string token, int entityType, string email, int categoryId, int[] specialties = null, string addresses = null, string photo = "lola.png")
     {
         var form = new MultipartFormDataContent
         {
@@ -121,7 +121,7 @@ public class TestApp : WebApplicationFactory<Program>
                 [{"addressLine1":"2 Oak St","latitude":40.71,"longitude":-74.01,"index":-1,"specialtyIds":[{{string.Join(",", specialties)}}]},
                  {"addressLine1":"3 Elm St","latitude":40.80,"longitude":-73.90,"index":0,"specialtyIds":[{{specialties[0]}}]}]
                 """), "entityAddresses");
-            form.Add(new ByteArrayContent(File.ReadAllBytes(Path.Combine(Root(), "src", "wwwroot", "CoverImages", "cover-1.png"))), "photo", "lola.png");
+            form.Add(new ByteArrayContent(File.ReadAllBytes(Path.Combine(Root(), "src", "wwwroot", "CoverImages", "cover-1.png"))), "photo", photo);
         }
         return Send("POST", "/api/entities", form, token);
     }

@@ -144,6 +144,8 @@ namespace Data.Services
             db.Tenants.Update(tenant);
             await db.SaveChangesAsync();
         }
+
+        public Task Delete(Guid id) => db.Tenants.Where(x => x.Id == id).ExecuteDeleteAsync();
     }
 
     public class EmailService : IEmailService

@@ -273,9 +273,9 @@ namespace Data.Services
         public async Task<object> GetSurveysByCustomer(Guid customerId, int surveyType, SearchPage page, string timezone) =>
             await Page(db.CustomerSurveys.Where(x => x.CustomerId == customerId && (surveyType == 0 || x.Survey.SurveyType == surveyType)), page, timezone);
 
-        public async Task<object> GetCustomerSurvey(long id, string timezone)
+        public async Task<object> GetCustomerSurvey(long id, Guid tenantId, string timezone)
         {
-            var survey = await db.CustomerSurveys.FindAsync(id);
+            var survey = await db.CustomerSurveys.FirstOrDefaultAsync(x => x.Id == id && x.TenantId == tenantId);
             return survey == null ? null : new
             {
                 survey.Id,

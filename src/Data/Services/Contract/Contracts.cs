@@ -59,6 +59,7 @@ namespace Data.Services.Contract
         Task<Guid> Add(Tenant tenant);
         Task<Tenant> Get(Guid id);
         Task Update(Tenant tenant);
+        Task Delete(Guid id);
     }
 
     public interface IEmailService
@@ -206,7 +207,7 @@ namespace Data.Services.Contract
         Task AddDefaultSurveyQuestions(Guid tenantId);
         Task<object> GetSurveysByCustomer(Guid customerId, int surveyType, SearchPage page, string timezone);
         Task<object> GetCustomerSurveys(Guid tenantId, SearchPage page, string timezone);
-        Task<object> GetCustomerSurvey(long id, string timezone);
+        Task<object> GetCustomerSurvey(long id, Guid tenantId, string timezone);
         Task<object> GetCustomerSurveyKPIs(Guid tenantId);
         Task AddCustomerSurvey(CustomerSurveyVM vm);
         Task<object> GetAll(int surveyType, object tenantIdOrToken, string timezone);
