@@ -66,7 +66,7 @@ namespace TallaNo.Controllers
         public AuthController(IBackgroundJobClient backgroundJobClient, IMapper mapper,
             ITenantService tenantService, ISurveyService surveyService, IRoleService roleService, IEntityService entityService,
             IGoogleCloudStorageService googleCloudStorageService,
-            IMessageHubService messageHub, IHttpContextAccessor httpContextAccessors,
+            IMessageHubService messageHub, IHttpContextAccessor httpContextAccessor,
             IJwtService jwtService, IHostEnvironment hostEnvironment, IEntityRequestService entityRequestService,
             IReferService referService, RoleManager<Role> roleManager, UserManager<User> userManager, IEmailService emailServices, IAuthService authService, IConfiguration configuration, ISettingService settingService) : base(userManager, configuration, jwtService, settingService)
         {
@@ -78,7 +78,7 @@ namespace TallaNo.Controllers
             this.entityService = entityService;
             this.googleCloudStorageService = googleCloudStorageService;
             this.messageHub = messageHub;
-            this.httpContextAccessor = httpContextAccessors;
+            this.httpContextAccessor = httpContextAccessor;
             this.jwtService = jwtService;
             this.hostEnvironment = hostEnvironment;
             this.entityRequestService = entityRequestService;
@@ -431,10 +431,10 @@ namespace TallaNo.Controllers
                     }
                     else if (!string.IsNullOrEmpty(user.ParentId))
                     {
-                        var parenUsert = await userManager.FindByIdAsync(user.ParentId);
-                        if (parenUsert != null)
+                        var parentUser = await userManager.FindByIdAsync(user.ParentId);
+                        if (parentUser != null)
                         {
-                            var parentRoles = await userManager.GetRolesAsync(parenUsert);
+                            var parentRoles = await userManager.GetRolesAsync(parentUser);
                             if (parentRoles != null && parentRoles.Any())
                             {
                                 roleName = parentRoles.FirstOrDefault();
@@ -468,16 +468,16 @@ namespace TallaNo.Controllers
                         userResult.RoleName = userResult.UserRole.Name;
                         if (userResult.UserRole?.RoleAccesses?.Any() ?? false)
                         {
-                            foreach (var role_access in userResult.UserRole.RoleAccesses)
+                            foreach (var roleAccess in userResult.UserRole.RoleAccesses)
                             {
-                                if (role_access.AccessId == (int)Accesses.SendRequests)
+                                if (roleAccess.AccessId == (int)Accesses.SendRequests)
                                 {
                                     // For admins and admin employees the SendRequests access is
                                     // renamed "Received Requests" on the returned copy only; the
                                     // stored role is untouched.
                                     if (userType.Equals(RolesConstant.AdminRole) || roleName.Equals(RolesConstant.AdminRole))
                                     {
-                                        role_access.Name = "Received Requests";
+                                        roleAccess.Name = "Received Requests";
                                     }
                                 }
                             }
@@ -1355,13 +1355,13 @@ namespace TallaNo.Controllers
                 var parentUser = await userManager.FindByIdAsync(user.ParentId);
                 if (parentUser != null)
                 {
-                    var parentRles = await userManager.GetRolesAsync(parentUser);
-                    if (parentRles.Any())
+                    var parentRoles = await userManager.GetRolesAsync(parentUser);
+                    if (parentRoles.Any())
                     {
-                        var @prnt_rle = parentRles.FirstOrDefault();
-                        if (@prnt_rle != null)
+                        var parentRole = parentRoles.FirstOrDefault();
+                        if (parentRole != null)
                         {
-                            parentRoleName = @prnt_rle;
+                            parentRoleName = parentRole;
                         }
                     }
                 }

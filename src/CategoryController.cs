@@ -27,12 +27,12 @@ namespace TallaNo.Controllers
     public class CategoryController : BaseController
     {
         private readonly ICategoryService categoryService;
-        private readonly ISpecialtyService specialityService;
+        private readonly ISpecialtyService specialtyService;
         private readonly INotificationService notificationService;
         public CategoryController(ICategoryService categoryService, ISpecialtyService specialtyService, INotificationService notificationService)
         {
             this.categoryService = categoryService;
-            this.specialityService = specialtyService;
+            this.specialtyService = specialtyService;
             this.notificationService = notificationService;
         }
 
@@ -160,7 +160,7 @@ namespace TallaNo.Controllers
 
                 if (vm.Specialties is not null && vm.Specialties.Any())
                 {
-                    await specialityService.AddRange(vm.Specialties, catId, this.AdminId);
+                    await specialtyService.AddRange(vm.Specialties, catId, this.AdminId);
                 }
 
                 // The notification is written only after the category and its specialties are
@@ -230,7 +230,7 @@ namespace TallaNo.Controllers
                     {
                         // Specialties are looked up and deleted with AdminId, while the category
                         // itself is updated with TenantId.
-                        var already = await specialityService.GetAllByCategoryId(id, this.AdminId);
+                        var already = await specialtyService.GetAllByCategoryId(id, this.AdminId);
                         // Only entries with a positive id count as kept. A positive id that is not
                         // among the stored specialties is neither added nor deleted.
                         var updatedSpecialties = vm.Specialties.Where(x => x.Id > 0).ToArray();
@@ -263,7 +263,7 @@ namespace TallaNo.Controllers
                             foreach (var spec in removeSpec)
                             {
                                 // The specialty service takes a long id here.
-                                await specialityService.Delete((long)spec.Id, id, this.AdminId);
+                                await specialtyService.Delete((long)spec.Id, id, this.AdminId);
                             }
                         }
                         // Entries with a null or zero id are new and get added under this
@@ -272,7 +272,7 @@ namespace TallaNo.Controllers
                         var specialties = vm.Specialties.Where(x => x.Id is null or 0).ToArray();
                         if (specialties.Any())
                         {
-                            await specialityService.AddRange(specialties, id, this.AdminId);
+                            await specialtyService.AddRange(specialties, id, this.AdminId);
                         }
                     }
                     await notificationService.Add(new Notification { Message = $"Category {vm.Name} is successfully updated", NotifyById = UserId });
@@ -378,7 +378,7 @@ namespace TallaNo.Controllers
 
             // The category id and AdminId are passed along with the specialty id. The result is
             // returned as Data with a 200 whatever its value.
-            var res = await specialityService.Delete(specialtyId, id, this.AdminId);
+            var res = await specialtyService.Delete(specialtyId, id, this.AdminId);
 
             return Ok(new ResponseModel()
             {

@@ -16,7 +16,7 @@ namespace TallaNo.Controllers
     [Authorize]
     public class CustomerController : BaseController
     {
-        private readonly ICustomerService clientService;
+        private readonly ICustomerService customerService;
         private readonly ICustomFieldService customFieldService;
         private readonly IGoogleCloudStorageService googleCloudStorageService;
         private readonly INotificationService notificationService;
@@ -26,7 +26,7 @@ namespace TallaNo.Controllers
         private readonly ISurveyService surveyService;
         private readonly ITrailService trailService;
 
-        public CustomerController(ICustomerService clientService,
+        public CustomerController(ICustomerService customerService,
             ICustomFieldService customFieldService,
             IGoogleCloudStorageService googleCloudStorageService,
             INotificationService notificationService,
@@ -36,7 +36,7 @@ namespace TallaNo.Controllers
             ISurveyService surveyService,
             ITrailService trailService)
         {
-            this.clientService = clientService;
+            this.customerService = customerService;
             this.customFieldService = customFieldService;
             this.googleCloudStorageService = googleCloudStorageService;
             this.notificationService = notificationService;
@@ -51,7 +51,7 @@ namespace TallaNo.Controllers
         [Route("surveys")]
         public async Task<object> GetSurveys(Guid customerId,int surveyType, int pageNo = 1, int pageSize = 10)
         {
-            var customer = await clientService.Get(customerId, UserIdOrParentId);
+            var customer = await customerService.Get(customerId, UserIdOrParentId);
             if (customer == null)
             {
                 return BadRequest(new ResponseModel()
@@ -76,7 +76,7 @@ namespace TallaNo.Controllers
         [HttpGet("kpis")]
         public async Task<ActionResult> GetCustomerKPIs()
         {
-            var customerUserStats = await clientService.GetCustomerKPIs(UserIdOrParentId);
+            var customerUserStats = await customerService.GetCustomerKPIs(UserIdOrParentId);
             return Ok(new ResponseModel()
             {
                 StatusCode = 200,
@@ -89,7 +89,7 @@ namespace TallaNo.Controllers
         [Route("{id}")]
         public async Task<IActionResult> Detail(Guid id)
         {
-            var existingObject = await clientService.Get(id, UserIdOrParentId);
+            var existingObject = await customerService.Get(id, UserIdOrParentId);
             if (existingObject == null)
             {
                 return BadRequest(new ResponseModel()
@@ -99,7 +99,7 @@ namespace TallaNo.Controllers
                 });
             }
 
-            var data = await clientService.Details(id);
+            var data = await customerService.Details(id);
             return Ok(new ResponseModel()
             {
                 StatusCode = 200,
@@ -112,7 +112,7 @@ namespace TallaNo.Controllers
         [Route("all")]
         public async Task<object> GetAll(string searchTerm, int filterBy = 1, int pageNo = 1, int pageSize = 10)
         {
-            var data = await clientService.GetAll(UserIdOrParentId, new SearchPage()
+            var data = await customerService.GetAll(UserIdOrParentId, new SearchPage()
             {
                 FilterBy = filterBy,
                 CurrentPage = pageNo,
@@ -131,7 +131,7 @@ namespace TallaNo.Controllers
         [Route("table/all")]
         public async Task<object> GetAllWithCustomField(string searchTerm, int filterBy = 1, int pageNo = 1, int pageSize = 10)
         {
-            var data = await clientService.GetAllWithCustomField(UserIdOrParentId, new SearchPage()
+            var data = await customerService.GetAllWithCustomField(UserIdOrParentId, new SearchPage()
             {
                 FilterBy = filterBy,
                 CurrentPage = pageNo,
@@ -163,7 +163,7 @@ namespace TallaNo.Controllers
                         StatusCode = 400,
                         Title = Constants.ExceptionErrors.GenderInvalid
                     });
-                var data = await clientService.Add(vm, UserIdOrParentId, UserId);
+                var data = await customerService.Add(vm, UserIdOrParentId, UserId);
                 await notificationService.Add(new Notification
                 {
                     Message = $"New customer {vm.FirstName} {vm.LastName} is successfully added",
@@ -207,7 +207,7 @@ namespace TallaNo.Controllers
             }
 
 
-            var existingObject = await clientService.Get(id, UserIdOrParentId);
+            var existingObject = await customerService.Get(id, UserIdOrParentId);
             if (existingObject == null)
             {
                 return BadRequest(new ResponseModel()
@@ -224,7 +224,7 @@ namespace TallaNo.Controllers
                     Title = Constants.ExceptionErrors.GenderInvalid
                 });
 
-            var data = await clientService.Update(id, vm, UserIdOrParentId);
+            var data = await customerService.Update(id, vm, UserIdOrParentId);
 
             await notificationService.Add(new Notification
             {
@@ -262,7 +262,7 @@ namespace TallaNo.Controllers
                     Title = Constants.ExceptionErrors.InvalidInputData
                 });
             }
-            string data = await clientService.DeleteNew(id, UserIdOrParentId);
+            string data = await customerService.Delete(id, UserIdOrParentId);
             if (!string.IsNullOrEmpty(data))
             {
                 await notificationService.Add(new Notification

@@ -37,7 +37,7 @@ namespace TallaNo.Controllers
 
 
         public DashboardController(IDashboardService dashboardService
-            , ICustomerService clientService
+            , ICustomerService customerService
             , IReferService referralService
             ,  ICategoryService categoryService
             , IEntityLocationService entityLocationService
@@ -48,7 +48,7 @@ namespace TallaNo.Controllers
             , ICsvReportGenerator _csvReportGenerator
             ) : base()
         {
-            _customerService = clientService;
+            _customerService = customerService;
             _referService = referralService;
             _categoryService = categoryService;
             _entityLocationService = entityLocationService;
@@ -148,7 +148,7 @@ namespace TallaNo.Controllers
                 // BadRequest.
                 var identity = HttpContext.User.Identity as ClaimsIdentity;
                 GetUserIdFromClaimsIdentity(identity);
-                List<DashboardReport> Generatedreports = new List<DashboardReport>();
+                List<DashboardReport> generatedReports = new List<DashboardReport>();
                 List<object> data = new List<object>();
 
                 // Dates are formatted as "MM-dd-yyyy", so the name holds no path separator (for
@@ -163,9 +163,9 @@ namespace TallaNo.Controllers
                 // picked.
                 var reports = await DashboardKPIs("custom", req.from, req.to);
               
-                // Generatedreports only ever holds one entry. The CSV and PDF branches both write
+                // generatedReports only ever holds one entry. The CSV and PDF branches both write
                 // into this same object, so the later branch overwrites Title and GeneratedAt.
-                Generatedreports.Add(new DashboardReport
+                generatedReports.Add(new DashboardReport
                 {
                     DashboardKPIsDto = reports
                 });
@@ -173,7 +173,7 @@ namespace TallaNo.Controllers
                 // Check for CSV format and export if required
                 if (req.format.ToLower().Contains("csv"))
                 {
-                    Generatedreports.ForEach(r =>
+                    generatedReports.ForEach(r =>
                     {
                         r.Title = baseFileName + ".csv";
 
@@ -207,7 +207,7 @@ namespace TallaNo.Controllers
                     {
                         // A generation or upload failure is answered as an error, so no file is
                         // listed with an empty url.
-                        csvUrl = await _csvReportGenerator.GenerateAndUploadCsvReport(Generatedreports, "", req.reportTypes, $"{baseFileName}.csv", true);
+                        csvUrl = await _csvReportGenerator.GenerateAndUploadCsvReport(generatedReports, "", req.reportTypes, $"{baseFileName}.csv", true);
                         
                     }
                     catch (Exception ex)
@@ -229,7 +229,7 @@ namespace TallaNo.Controllers
                 // Check for PDF format and export if required
                 if (req.format.ToLower().Contains("pdf"))
                 {
-                    Generatedreports.ForEach(r =>
+                    generatedReports.ForEach(r =>
                     {
                         r.Title = baseFileName + ".pdf";
                         try
@@ -258,7 +258,7 @@ namespace TallaNo.Controllers
                     try
                     {
                         // Same rule as the CSV upload: a failure is answered as an error.
-                        pdfUrl = await _pdfReportGenerator.GenerateAndUploadPdfReport(Generatedreports, "", req.reportTypes, $"{baseFileName}.pdf", UserId);
+                        pdfUrl = await _pdfReportGenerator.GenerateAndUploadPdfReport(generatedReports, "", req.reportTypes, $"{baseFileName}.pdf", UserId);
                      
                     }
                     catch (Exception ex)
@@ -280,15 +280,14 @@ namespace TallaNo.Controllers
                 // A failure in saving the record or sending the e-mail is answered as an error.
                 try
                 {
-                    string GeneratedreportName = baseFileName;
-                    var success1 = await _dashboardReportService.AddDashboardReportRecord(csvUrl + "," + pdfUrl, req.reportTypes, Generatedreports.FirstOrDefault()?.GeneratedAt ?? DateTime.Now, GeneratedreportName, Guid.TryParse(UserId, out Guid ui) ? ui : Guid.Empty);
-                    var report = Generatedreports.FirstOrDefault();
+                    await _dashboardReportService.AddDashboardReportRecord(csvUrl + "," + pdfUrl, req.reportTypes, generatedReports.FirstOrDefault()?.GeneratedAt ?? DateTime.Now, baseFileName, Guid.TryParse(UserId, out Guid reportOwnerId) ? reportOwnerId : Guid.Empty);
+                    var report = generatedReports.FirstOrDefault();
                     // The display string uses a 12-hour clock, for example "02/29/2024, 03:05 PM".
                     // The DateTime.Now fallback is not reached while the list holds its single
                     // report.
                     generateAt = report?.GeneratedAt.ToString("MM/dd/yyyy, hh:mm tt") ?? DateTime.Now.ToString();
                     var reportTypesString = req.reportTypes.Select(r => r.ToString()).ToList();
-                    result = await _dashboardReportService.SendReportGenerationEmail(Guid.TryParse(UserId, out Guid uiden) ? uiden : Guid.Empty, baseFileName, reportTypesString, generateAt);
+                    result = await _dashboardReportService.SendReportGenerationEmail(Guid.TryParse(UserId, out Guid recipientId) ? recipientId : Guid.Empty, baseFileName, reportTypesString, generateAt);
                 }
                 catch (Exception ex)
                 {

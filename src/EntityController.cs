@@ -42,7 +42,7 @@ namespace TallaNo.Controllers
         private readonly IGoogleCloudStorageService googleCloudStorageService;
         private readonly ICustomFieldService customFieldService;
         private readonly IEntityRequestService entityRequestService;
-        private readonly IReferService iOBoundService;
+        private readonly IReferService referService;
         private readonly IEmailService emailService;
         private readonly IAttachmentService attachmentService;
         private readonly ILocationService locationService;
@@ -59,7 +59,7 @@ namespace TallaNo.Controllers
             IGoogleCloudStorageService googleCloudStorageService,
             ICustomFieldService customFieldService,
             IEntityRequestService entityRequestService,
-            IReferService iOBoundService,
+            IReferService referService,
             IEmailService emailService,
             IAttachmentService attachmentService,
             ILocationService locationService,
@@ -76,7 +76,7 @@ namespace TallaNo.Controllers
             this.googleCloudStorageService = googleCloudStorageService;
             this.customFieldService = customFieldService;
             this.entityRequestService = entityRequestService;
-            this.iOBoundService = iOBoundService;
+            this.referService = referService;
             this.emailService = emailService;
             this.attachmentService = attachmentService;
             this.locationService = locationService;
@@ -134,8 +134,8 @@ namespace TallaNo.Controllers
             var entity = await entityService.GetAllDetailsByEntityId(entityId, AdminId);
             if (entity != null && entity.EntityId != null)
             {
-                entity.TotalInBound = iOBoundService.CountIOBoundsOfEntity(entity.EntityId, Constants.BoundType.InBound);
-                entity.TotalOutBound = iOBoundService.CountIOBoundsOfEntity(entity.EntityId, Constants.BoundType.OutBound);
+                entity.TotalInBound = referService.CountIOBoundsOfEntity(entity.EntityId, Constants.BoundType.InBound);
+                entity.TotalOutBound = referService.CountIOBoundsOfEntity(entity.EntityId, Constants.BoundType.OutBound);
             }
 
             return Ok(new ResponseModel { StatusCode = 200, Data = entity });
@@ -252,7 +252,7 @@ namespace TallaNo.Controllers
                     );
             }
 
-            var demoPassword = this.configuration["InviteUserPassword"] ?? "";
+            var invitePassword = this.configuration["InviteUserPassword"] ?? "";
             string googleFilePath = string.Empty;
             string googleFileUrl = string.Empty;
 
@@ -292,7 +292,7 @@ namespace TallaNo.Controllers
                 ProfileImagePath = googleFilePath,
                 TenantId = TenantId
             };
-            var res = await userManager.CreateAsync(newEntityUser, demoPassword!);
+            var res = await userManager.CreateAsync(newEntityUser, invitePassword!);
 
             if (res.Succeeded)
             {
@@ -361,19 +361,19 @@ namespace TallaNo.Controllers
 
                     var entityType = (vm.EntityType == 1) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
                     Models.DB.Users.User newUser;
-                    string xUUserId;
+                    string newUserId;
                     try
                     {
                         newUser = await userManager.FindByEmailAsync(vm.Email);
                         if (newUser != null) 
                         {
-                            xUUserId = newUser.Id;
+                            newUserId = newUser.Id;
                         } else
                         {
-                            xUUserId = string.Empty;
+                            newUserId = string.Empty;
                         }
 
-                        backgroundJobClient.Enqueue(() => SendInviteEmail(vm.Email!, UserName, xUUserId!, newUserEntityId));
+                        backgroundJobClient.Enqueue(() => SendInviteEmail(vm.Email!, UserName, newUserId!, newUserEntityId));
                     }
                     catch (Exception ex)
                     {
@@ -492,8 +492,8 @@ namespace TallaNo.Controllers
             {
                 return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UpdatingDataHasBeenFailed, Errors = CustomValidationModelBinding.IdentityValidationModelBinding(userResult) });
             }
-            var (b, _) =  await entityService.Update(vm, entityAddresses, AdminId, user.Id);
-            if (!b)
+            var (isUpdated, _) =  await entityService.Update(vm, entityAddresses, AdminId, user.Id);
+            if (!isUpdated)
             {
                 return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UpdatingDataHasBeenFailed });
             }
@@ -691,7 +691,7 @@ namespace TallaNo.Controllers
 
         private async Task SendEmailDeleteEntityOTP(string otp, string entityName, string adminEmail, string adminName)
         {
-            var Data = new Dictionary<string, string>
+            var data = new Dictionary<string, string>
             {
                 { "apiUrl", configuration["ApiBaseUrl"] + "/EmailTemplates" },
                 { "entityName", entityName ?? "" },
@@ -707,7 +707,7 @@ namespace TallaNo.Controllers
                                adminEmail ?? string.Empty,
                                Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"),
                                "delete-entity-otp.html",
-                               Data
+                               data
                            )
                        );
         }

@@ -43,14 +43,14 @@ namespace TallaNo.Controllers
 
             // This resolves the entity's internal id only if it belongs to AdminId. Null means the
             // entity is missing or not visible to this caller.
-            long? EntityId = entityService.GetUserEntityId(vm.EntityId, AdminId);
+            long? entityId = entityService.GetUserEntityId(vm.EntityId, AdminId);
 
-            if (EntityId == null)
+            if (entityId == null)
                 return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UserNotFound, Errors = ExceptionErrors.UserNotFound });
 
             // The note is owned by UserIdOrParentId, so sub-users share notes with their parent.
             // It is authored by UserId.
-            bool result = await notesService.AddNotes(vm, UserIdOrParentId, EntityId.Value, UserId);
+            bool result = await notesService.AddNotes(vm, UserIdOrParentId, entityId.Value, UserId);
 
             if (!result)
                 return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.SomethingGoesWrong });
@@ -102,8 +102,8 @@ namespace TallaNo.Controllers
 
             // The customer must belong to UserIdOrParentId, otherwise the request is treated as
             // user not found.
-            var ExistCustomerId = trailService.CheckCustomer(vm.CustomerId, UserIdOrParentId);
-            if (!ExistCustomerId)
+            var customerExists = trailService.CheckCustomer(vm.CustomerId, UserIdOrParentId);
+            if (!customerExists)
                 return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UserNotFound, Errors = ExceptionErrors.UserNotFound });
 
             bool result = await notesService.AddNotes(vm, UserIdOrParentId, UserId);
@@ -124,8 +124,6 @@ namespace TallaNo.Controllers
             // A caller counts as admin if its own role or its parent's role is admin. Admins skip
             // the ownership check, and the flag is passed on so the service can widen what it
             // returns.
-            var IsAdmin = RoleName.Equals(RolesConstant.AdminRole) || ParentRoleName.Equals(RolesConstant.AdminRole);
-
             if (!IsAdmin && !trailService.CheckCustomer(customerId, UserIdOrParentId))
                 return BadRequest(new ResponseModel { StatusCode = 400, Errors = ExceptionErrors.UserNotFound, Title = ExceptionErrors.UserNotFound });
 

@@ -609,7 +609,7 @@ namespace TallaNo.Controllers
                 // Then every provider in the group gets its own request email.
                 foreach (var referralUser in detail.ReferralUsers)
                 {
-                    Dictionary<string, string> parameters1 = new Dictionary<string, string>
+                    Dictionary<string, string> entityParameters = new Dictionary<string, string>
                     {
                         { "userNameTo", WebUtility.HtmlEncode($"{referralUser?.Entity?.FirstName} {referralUser?.Entity?.LastName}") },
                         { "userNameFrom", WebUtility.HtmlEncode(username ?? string.Empty) },
@@ -621,7 +621,7 @@ namespace TallaNo.Controllers
                         { "interest", string.Empty },
                         { "href", $"{configuration["AppBaseUrl"]}/public/network?groupId={groupId}" }
                     };
-                    await emailService.Send(new EmailTemplateData("New_Referral_Request_Subject", referralUser?.Entity?.Email ?? string.Empty, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "referring-request-to-entity.html", parameters1), lang);
+                    await emailService.Send(new EmailTemplateData("New_Referral_Request_Subject", referralUser?.Entity?.Email ?? string.Empty, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "referring-request-to-entity.html", entityParameters), lang);
                 }
             }
         }

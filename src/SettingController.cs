@@ -20,8 +20,8 @@ namespace TallaNo.Controllers
 
         private readonly UserManager<User> userManager;
         private readonly IJwtService jwtService;
-        public SettingController(ISettingService settingService, UserManager<User> userManager, IJwtService jwtService, SignInManager<User> signInManager, Microsoft.Extensions.Configuration.IConfiguration configuration, IJwtService jetService)
-            : base(userManager, configuration, jetService, settingService)
+        public SettingController(ISettingService settingService, UserManager<User> userManager, IJwtService jwtService, SignInManager<User> signInManager, Microsoft.Extensions.Configuration.IConfiguration configuration)
+            : base(userManager, configuration, jwtService, settingService)
         {
             this.settingService = settingService;
             this.userManager = userManager;

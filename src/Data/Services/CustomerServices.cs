@@ -101,7 +101,7 @@ namespace Data.Services
             return true;
         }
 
-        public async Task<string> DeleteNew(Guid id, string ownerId)
+        public async Task<string> Delete(Guid id, string ownerId)
         {
             var customer = await db.Customers.FirstOrDefaultAsync(x => x.Id == id && x.OwnerId == ownerId);
             if (customer == null) return string.Empty;

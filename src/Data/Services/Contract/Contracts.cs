@@ -193,7 +193,7 @@ namespace Data.Services.Contract
         Task<object> GetAllWithCustomField(string ownerId, SearchPage page, string timezone);
         Task<Guid> Add(CustomerVM vm, string ownerId, string createdById);
         Task<bool> Update(Guid id, CustomerVM vm, string ownerId);
-        Task<string> DeleteNew(Guid id, string ownerId);
+        Task<string> Delete(Guid id, string ownerId);
     }
 
     public interface ITrailService
