@@ -223,7 +223,7 @@ namespace TallaNo.Controllers
 
             // Any Status other than 1 blocks login, and the message names the status through the
             // UserStatus enum.
-            if (user.Status != 1)
+            if (user.Status != (int)UserStatus.Active)
             {
                 return BadRequest(new ResponseModel
                 {
@@ -423,7 +423,7 @@ namespace TallaNo.Controllers
                         if (entityDetail != null)
                         {
                             userResult.EntityType = entityDetail.EntityType;
-                            if (entityDetail.EntityType == 1)
+                            if (entityDetail.EntityType == (int)EntityTypes.ServiceProvider)
                             {
                                 userResult.LinkedEntityName = new string[] { await entityService.GetLinkedEntityNameForSP(entityDetail.EntityId) };
                             }
@@ -449,7 +449,7 @@ namespace TallaNo.Controllers
                                         var entityDetail = await entityService.GetEntityBasicDetailsById(user.ParentId, user.AdminId);
                                         userResult.EntityType = entityDetail?.EntityType;
                                         userResult.UserType = new EnumStatusModel(UserTypes.EntityEmployee);
-                                        if (entityDetail?.EntityType == 1)
+                                        if (entityDetail?.EntityType == (int)EntityTypes.ServiceProvider)
                                         {
                                             userResult.LinkedEntityName = new string[] { await entityService.GetLinkedEntityNameForSP(user.ParentId) };
                                         }
@@ -686,7 +686,7 @@ namespace TallaNo.Controllers
             // Only a user whose Status is exactly 4 may accept an invitation; any other status is
             // echoed back by its UserStatus name, and success moves the user to Active, so the
             // same link cannot be accepted twice.
-            if (user.Status != 4)
+            if (user.Status != (int)UserStatus.Non_Verified)
             {
                 return BadRequest(new ResponseModel
                 {
@@ -703,7 +703,7 @@ namespace TallaNo.Controllers
 
             if (result.Succeeded)
             {
-                user.Status = (int)Data.Utility.Constants.UserStatus.Active;
+                user.Status = (int)UserStatus.Active;
                 user.EmailConfirmed = true;
                 // Status and EmailConfirmed are saved only after the password reset has succeeded,
                 // so a failed reset leaves the invitation pending.
@@ -945,7 +945,7 @@ namespace TallaNo.Controllers
         /// <param name="isEnable">Enable/Disable Status</param>
         /// <returns>Operation response</returns>
         [HttpGet, Route("profile/verify/two-factor/{type:int}/{isEnable:bool}")]
-        public async Task<IActionResult> VerifyTwoFactor([FromRoute] bool isEnable, [FromRoute] int type, [FromQuery] string? otp)
+        public async Task<IActionResult> VerifyTwoFactor([FromRoute] bool isEnable, [FromRoute] int type, [FromQuery] string otp)
         {
             if (!Enum.IsDefined(typeof(TwoFactorAuthenticationTypes), type))
             {
@@ -1276,7 +1276,7 @@ namespace TallaNo.Controllers
 
             // A user whose Status is 4 is always reported as unconfirmed, whatever Identity holds,
             // because invitation acceptance later sets both Status and EmailConfirmed together.
-            isEmailConfirmed = user.Status == 4 ? false : isEmailConfirmed;
+            isEmailConfirmed = user.Status == (int)UserStatus.Non_Verified ? false : isEmailConfirmed;
 
             return Ok(new ResponseModel
             {
@@ -1399,9 +1399,7 @@ namespace TallaNo.Controllers
         private ClaimsPrincipal ValidateToken(string token)
         {
             var jwtKey = configuration["Jwt:Key"] ?? "";
-            double expiryDays = Convert.ToDouble(configuration["Jwt:ExpireDays"]);
             string issuer = configuration["Jwt:Issuer"];
-            string audience = configuration["Jwt:Audience"];
             var tokenHandler = new JwtSecurityTokenHandler();
             var key = Encoding.ASCII.GetBytes(jwtKey);
 
@@ -1516,7 +1514,6 @@ namespace TallaNo.Controllers
         private async Task SendResetPasswordEmail(User user)
         {
             var link = $"{configuration["AppBaseUrl"]}/auth/login";
-            var callbackUrl = link ?? "";
             var templateModel = new Dictionary<string, string> {
                 {
                     "apiUrl", configuration["ApiBaseUrl"] +"/EmailTemplates"
@@ -1525,7 +1522,7 @@ namespace TallaNo.Controllers
                     "userName" , user.FirstName + " " + user.LastName
                 },
                 {
-                    "href" , callbackUrl
+                    "href" , link
                 }
             };
             await emailServices.Send(new EmailTemplateData("Password reset",

@@ -143,7 +143,7 @@ namespace TallaNo.Controllers
             // downstream always have a zone.
             var timezone = userSetting?.Timezone ?? "UTC";
 
-            var tenantId = user?.TenantId ?? Guid.Empty;
+            var tenantId = user.TenantId ?? Guid.Empty;
 
             #region Get Parent Role
 
@@ -183,8 +183,7 @@ namespace TallaNo.Controllers
                 NotificationByPhone = user.NotificationByMobile,
                 TenantId = tenantId
             };
-            var accesstoken = jwtService.GenerateJwtToken(jwtDetails);
-            return accesstoken;
+            return jwtService.GenerateJwtToken(jwtDetails);
         }
 
         /// <summary>

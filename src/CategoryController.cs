@@ -152,7 +152,7 @@ namespace TallaNo.Controllers
                 categoryService.CheckDuplicate(TenantId, vm.Name);
                 // The new category id is needed to attach the specialties, so the category has to
                 // be created first.
-                var catId = await categoryService.Add(new Models.Dto.CategoriesSpecialty.CategoryDto
+                var catId = await categoryService.Add(new CategoryDto
                 {
                     Name = vm.Name,
                     Color = vm.Color,
@@ -222,7 +222,7 @@ namespace TallaNo.Controllers
                 }
 
                 categoryService.CheckDuplicate(TenantId, vm.Name, id);
-                var response = await categoryService.Update(new Models.Dto.CategoriesSpecialty.CategoryDto { Name = vm.Name, Color = vm.Color, Id = id }, TenantId);
+                var response = await categoryService.Update(new CategoryDto { Name = vm.Name, Color = vm.Color, Id = id }, TenantId);
 
                 if (response)
                 {
@@ -262,8 +262,7 @@ namespace TallaNo.Controllers
                             }
                             foreach (var spec in removeSpec)
                             {
-                                // The specialty service takes a long id here.
-                                await specialtyService.Delete((long)spec.Id, id, this.AdminId);
+                                await specialtyService.Delete(spec.Id, id, this.AdminId);
                             }
                         }
                         // Entries with a null or zero id are new and get added under this

@@ -354,7 +354,7 @@ namespace TallaNo.Controllers
         /// </summary>
         private Guid GetUserIdFromClaimsIdentity(ClaimsIdentity identity)
         {
-            var userIdClaim = identity.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
+            var userIdClaim = identity.FindFirst(ClaimTypes.NameIdentifier);
             if (userIdClaim != null && Guid.TryParse(userIdClaim.Value, out Guid userId))
             {
                 return userId;

@@ -292,7 +292,7 @@ namespace TallaNo.Controllers
                 ProfileImagePath = googleFilePath,
                 TenantId = TenantId
             };
-            var res = await userManager.CreateAsync(newEntityUser, invitePassword!);
+            var res = await userManager.CreateAsync(newEntityUser, invitePassword);
 
             if (res.Succeeded)
             {
@@ -359,7 +359,7 @@ namespace TallaNo.Controllers
                         }
                     }
 
-                    var entityType = (vm.EntityType == 1) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
+                    var entityType = (vm.EntityType == (int)Constants.EntityTypes.ServiceProvider) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
                     Models.DB.Users.User newUser;
                     string newUserId;
                     try
@@ -373,7 +373,7 @@ namespace TallaNo.Controllers
                             newUserId = string.Empty;
                         }
 
-                        backgroundJobClient.Enqueue(() => SendInviteEmail(vm.Email!, UserName, newUserId!, newUserEntityId));
+                        backgroundJobClient.Enqueue(() => SendInviteEmail(vm.Email, UserName, newUserId, newUserEntityId));
                     }
                     catch (Exception ex)
                     {
@@ -498,7 +498,7 @@ namespace TallaNo.Controllers
                 return BadRequest(new ResponseModel { StatusCode = 400, Title = ExceptionErrors.UpdatingDataHasBeenFailed });
             }
 
-            var entityType = (vm.EntityType == 1) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
+            var entityType = (vm.EntityType == (int)Constants.EntityTypes.ServiceProvider) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
 
             return Ok
                 (
@@ -557,7 +557,7 @@ namespace TallaNo.Controllers
                     );
             }
 
-            Models.DB.Users.User? user = null;
+            Models.DB.Users.User user = null;
             try
             {
                 user = await userManager.FindByEmailAsync(Email);
@@ -653,7 +653,7 @@ namespace TallaNo.Controllers
                 var appUrl = configuration["AppBaseUrl"] + "/auth/invitation-accepted";
                 var href = $"{appUrl}?firstName={Uri.EscapeDataString(user?.FirstName ?? "")}&lastName={Uri.EscapeDataString(user?.LastName ?? "")}&email={Uri.EscapeDataString(user?.Email ?? "")}&referredBy={Uri.EscapeDataString(adminName ?? "")}&token={Uri.EscapeDataString(serializedTokenEncryptedObject)}";
 
-                var entityType = (userEntity.EntityType == 1) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
+                var entityType = (userEntity.EntityType == (int)Constants.EntityTypes.ServiceProvider) ? "Service Provider" : Constants.EntityTypes.LocalService.ToString();
 
                 var data = new Dictionary<string, string>
                 {

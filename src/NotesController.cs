@@ -74,7 +74,7 @@ namespace TallaNo.Controllers
 
             // Only note type 2 gets this extra gate. Callers holding the entity role are refused
             // with a 400. Other types skip the role lookup entirely.
-            if (noteType == 2)
+            if (noteType == (int)NoteType.Private)
             {
                 var user = await userManager.FindByIdAsync(UserId);
 

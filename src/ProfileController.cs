@@ -109,7 +109,7 @@ namespace TallaNo.Controllers
             // organisation fields does not undo them.
             if (vm.UserSocialLinks != null)
             {
-                await profileService.AddNUpdateSocialLinks(vm.UserSocialLinks!, UserId);
+                await profileService.AddNUpdateSocialLinks(vm.UserSocialLinks, UserId);
             }
             #endregion
 
@@ -129,7 +129,7 @@ namespace TallaNo.Controllers
                     return BadRequest(new ResponseModel { StatusCode = 400, Errors = "Organization Phone is required" });
 
                 // Admins are assumed to have a TenantId. A null value throws here.
-                var tenant = await tenantService.Get(user.TenantId!.Value);
+                var tenant = await tenantService.Get(user.TenantId.Value);
                 if (tenant != null)
                 {
                     // The coordinates change only when both parse as decimals. If either fails,

@@ -248,7 +248,7 @@ namespace TallaNo.Controllers
         //refers/outbound
         [HttpGet]
         [Route("outbound")]
-        public async Task<IActionResult> Outbound(string searchTerm, int filterBy = 1, int pageNo = 1, int pageSize = 10, string? customerId = null)
+        public async Task<IActionResult> Outbound(string searchTerm, int filterBy = 1, int pageNo = 1, int pageSize = 10, string customerId = null)
         {
             // A non-empty customerId that is not a valid Guid makes Guid.Parse throw
             // FormatException, which is not caught here. An empty or null value means "all
@@ -602,7 +602,7 @@ namespace TallaNo.Controllers
                     };
                 // A missing or zero preferred language falls back to English. The language chosen
                 // for the customer is also used for the provider email.
-                string lang = Data.Utility.Helpers.GeneralHelper.GetLanguageCode(detail?.Customer?.PreferredLanguage == null || detail?.Customer?.PreferredLanguage == 0 ? PreferredLanguage.English : (PreferredLanguage)detail.Customer.PreferredLanguage);
+                string lang = GeneralHelper.GetLanguageCode(detail?.Customer?.PreferredLanguage == null || detail?.Customer?.PreferredLanguage == 0 ? PreferredLanguage.English : (PreferredLanguage)detail.Customer.PreferredLanguage);
                 // The first email goes to the customer and lists every provider in the group.
                 await emailService.Send(new EmailTemplateData("ENTITY_REFERRING_REQUEST_SUBJECT", detail.Customer?.Email ?? string.Empty, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "referring-request.html", parameters), lang);
 
@@ -643,12 +643,11 @@ namespace TallaNo.Controllers
                 // The encrypted text may contain characters that are reserved in a query string,
                 // so it is escaped before being added to the link.
                 var url = $"{configuration["AppBaseUrl"]}/customer-survey?token={Uri.EscapeDataString(token)}";
-                var link = url ?? "";
                 Dictionary<string, string> parameters = new Dictionary<string, string>
                     {
                         { "apiUrl", $"{configuration["ApiBaseUrl"]}/EmailTemplates" },
                         { "userName", WebUtility.HtmlEncode(detail.CustomerName ?? string.Empty)},
-                        { "href", $"{link}" },
+                        { "href", url },
                         { "SURVEY", string.Empty },
                         { "HELLO_USERNAME", string.Empty },
                         { "THANKS_FOR_CHOOSING_SERVICES", string.Empty },
@@ -659,7 +658,7 @@ namespace TallaNo.Controllers
                         { "REFER_COMPLETE_MSG3", string.Empty },
                     };
                 // As with the referral email, a missing or zero language falls back to English.
-                var lang = Data.Utility.Helpers.GeneralHelper.GetLanguageCode(detail.CustomerLanguage == null || detail.CustomerLanguage == 0 ? PreferredLanguage.English : (PreferredLanguage)detail.CustomerLanguage);
+                var lang = GeneralHelper.GetLanguageCode(detail.CustomerLanguage == null || detail.CustomerLanguage == 0 ? PreferredLanguage.English : (PreferredLanguage)detail.CustomerLanguage);
                 await emailService.Send(new EmailTemplateData("ENTITY_REFER_COMPLETE", detail.CustomerEmail, Path.Combine(hostEnvironment.ContentRootPath, "wwwroot", "EmailTemplates"), "refer-complete.html", parameters), lang);
             }
         }

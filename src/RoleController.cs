@@ -41,15 +41,15 @@ namespace TallaNo.Controllers
             {
                 foreach (var item in roleAccessList)
                 {
-                    if (item.Id == 3)
+                    if (item.Id == (int)Constants.Accesses.SendRequests)
                         item.Name = "My Referrals";
 
-                    if (item.Id == 4)
+                    if (item.Id == (int)Constants.Accesses.Directory)
                         item.Name = "Network Directory";
                 }
             }
 
-            return Ok(new ResponseModel { StatusCode = (int)StatusCodes.Status200OK, Data = roleAccessList});
+            return Ok(new ResponseModel { StatusCode = StatusCodes.Status200OK, Data = roleAccessList});
         }
 
 
@@ -58,7 +58,7 @@ namespace TallaNo.Controllers
         public async Task<IActionResult> GetAllRoleList()
         {
             var data = await roleService.GetAll(UserIdOrParentId);
-            return Ok(new ResponseModel { StatusCode = (int)StatusCodes.Status200OK, Data = data });
+            return Ok(new ResponseModel { StatusCode = StatusCodes.Status200OK, Data = data });
         }
 
         [HttpGet]
@@ -66,7 +66,7 @@ namespace TallaNo.Controllers
         public async Task<IActionResult> GetAll(string searchTerm, int filterBy = 1, int currentPage = 1, int pageSize = 10)
         {
             var data = await roleService.GetAll(UserIdOrParentId, new SearchPage() { FilterBy = filterBy, CurrentPage = currentPage, SearchTerm = searchTerm, PageSize = pageSize }, Timezone);
-            return Ok(new ResponseModel { StatusCode = (int)StatusCodes.Status200OK, Data = data });
+            return Ok(new ResponseModel { StatusCode = StatusCodes.Status200OK, Data = data });
         }
 
         [HttpPost]

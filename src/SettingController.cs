@@ -34,7 +34,7 @@ namespace TallaNo.Controllers
         public async Task<IActionResult> Get()
         {
             var data = await settingService.Get(UserIdOrParentId);
-            return Ok(new ResponseModel { StatusCode = (int)StatusCodes.Status200OK, Data = data?.Timezone });
+            return Ok(new ResponseModel { StatusCode = StatusCodes.Status200OK, Data = data?.Timezone });
         }
 
 
@@ -67,7 +67,7 @@ namespace TallaNo.Controllers
                 if (jwtToken != null)
                 {
                     await jwtService.AddBlockList(Request.Headers["Authorization"].ToString().Replace("Bearer ", ""));
-                    return Ok(new ResponseModel { StatusCode = (int)StatusCodes.Status200OK, Title = Constants.ResponseText.UpdatedSuccessfully, Data = jwtToken });
+                    return Ok(new ResponseModel { StatusCode = StatusCodes.Status200OK, Title = Constants.ResponseText.UpdatedSuccessfully, Data = jwtToken });
                 }
             }
 
