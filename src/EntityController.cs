@@ -109,8 +109,8 @@ namespace TallaNo.Controllers
         public IActionResult GetAllForDDL([FromRoute] bool isEntity, [FromQuery] Guid? id = null)
         {
             var baseUserId = UserId;
-            // Another id is taken only when it is the caller's own owner or parent account.
-            if (id != null && (id.ToString() == AdminId || id.ToString() == UserIdOrParentId))
+            // Another id is taken only when it is the caller's own owner or parent account, or an entity of the caller's own directory.
+            if (id != null && (id.ToString() == AdminId || id.ToString() == UserIdOrParentId || entityService.IsExistEntity(id.ToString(), AdminId)))
             {
                 baseUserId = id.ToString();
             }

@@ -93,6 +93,9 @@ public class EntityTests(TestApp app)
         Assert.Equal((1, 1), (kpis["total"].GetValue<int>(), kpis["invited"].GetValue<int>()));
         var map = (await app.Send("GET", "/api/entities/map/kpis", token: token)).Body["data"]["data"];
         Assert.Equal((1, 1, 2), (map["serviceProviders"].GetValue<int>(), map["localServices"].GetValue<int>(), map["locations"].GetValue<int>()));
+
+        var ownProvider = (await app.AddEntity(ls.Token, 1, TestApp.NewEmail("sp"), category.Id)).Body["data"]["id"].ToString();
+        Assert.Equal(new[] { ownProvider }, (await app.Send("GET", $"/api/entities/ddl/false?id={ls.Id}", token: token)).Body["data"].AsArray().Select(x => x["id"].ToString()));
     }
 
     [Fact]
